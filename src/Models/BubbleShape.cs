@@ -1,0 +1,12 @@
+namespace WindowCapture.Models
+{
+    /// <summary>
+    /// Outline shapes a bubble can take.
+    /// </summary>
+    public enum BubbleShape
+    {
+        RoundedRect,
+        Oval,
+        Rectangle
+    }
+}

@@ -1,0 +1,125 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace WindowCapture.Native
+{
+    /// <summary>
+    /// ID2D1BitmapRenderTarget is a render target that enables offscreen drawing. It supports many of the same
+    /// drawing commands as ID2D1RenderTarget, in addition to commands that are specific to a bitmap render target.
+    /// </summary>
+    [ComImport]
+    [Guid("2cd90695-12e2-11dc-9fed-001143a055f9")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface ID2D1BitmapRenderTarget
+    {
+        /// <summary>
+        /// Slots must follow the native vtable order exactly, ID2D1Resource first, then
+        /// ID2D1RenderTarget, then this interface's own method; reordering or removing any entry
+        /// makes later calls hit the wrong native function.
+        /// </summary>
+        void GetFactory([Out] out ID2D1Factory factory);
+        /// <summary>
+        /// PreserveSig returns the HRESULT instead of throwing, so the caller must check for a
+        /// negative value and treat the out bitmap as null on failure.
+        /// </summary>
+        [PreserveSig]
+        Int32 CreateBitmap([In] D2D1_SIZE_U size, [In] IntPtr srcData, [In] UInt32 pitch, ref D2D1_BITMAP_PROPERTIES bitmapProperties, [Out] out ID2D1Bitmap bitmap);
+        [PreserveSig]
+        Int32 CreateBitmapFromWicBitmap([In] IntPtr wicBitmapSource, [In] IntPtr bitmapProperties, [Out] out ID2D1Bitmap bitmap);
+        [PreserveSig]
+        Int32 CreateSharedBitmap(ref Guid riid, [In] IntPtr data, [In] IntPtr bitmapProperties, [Out] out ID2D1Bitmap bitmap);
+        [PreserveSig]
+        Int32 CreateBitmapBrush([In] ID2D1Bitmap bitmap, [In] IntPtr bitmapBrushProperties, [In] IntPtr brushProperties, [Out] out IntPtr bitmapBrush);
+        [PreserveSig]
+        Int32 CreateSolidColorBrush(ref D2D1_COLOR_F color, [In] IntPtr brushProperties, [Out] out ID2D1SolidColorBrush solidColorBrush);
+        [PreserveSig]
+        Int32 CreateGradientStopCollection([In] IntPtr gradientStops, [In] UInt32 gradientStopsCount, [In] D2D1_GAMMA colorInterpolationGamma, [In] D2D1_EXTEND_MODE extendMode, [Out] out IntPtr gradientStopCollection);
+        [PreserveSig]
+        Int32 CreateLinearGradientBrush([In] IntPtr linearGradientBrushProperties, [In] IntPtr brushProperties, [In] IntPtr gradientStopCollection, [Out] out IntPtr linearGradientBrush);
+        [PreserveSig]
+        Int32 CreateRadialGradientBrush([In] IntPtr radialGradientBrushProperties, [In] IntPtr brushProperties, [In] IntPtr gradientStopCollection, [Out] out IntPtr radialGradientBrush);
+        /// <summary>
+        /// Pointer parameters accept IntPtr.Zero to mean "not given", letting the target pick its
+        /// own size and format.
+        /// </summary>
+        [PreserveSig]
+        Int32 CreateCompatibleRenderTarget([In] IntPtr desiredSize, [In] IntPtr desiredPixelSize, [In] IntPtr desiredFormat, [In] D2D1_COMPATIBLE_RENDER_TARGET_OPTIONS options, [Out] out ID2D1BitmapRenderTarget bitmapRenderTarget);
+        [PreserveSig]
+        Int32 CreateLayer([In] IntPtr size, [Out] out IntPtr layer);
+        [PreserveSig]
+        Int32 CreateMesh([Out] out IntPtr mesh);
+        /// <summary>
+        /// A null stroke style draws a plain solid stroke; the brush should come from a factory
+        /// compatible with this target.
+        /// </summary>
+        void DrawLine([In] D2D1_POINT_2F point0, [In] D2D1_POINT_2F point1, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In] Single strokeWidth, [In] ID2D1StrokeStyle strokeStyle);
+        void DrawRectangle(ref D2D1_RECT_F rect, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In] Single strokeWidth, [In] ID2D1StrokeStyle strokeStyle);
+        void FillRectangle(ref D2D1_RECT_F rect, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush);
+        void DrawRoundedRectangle([In] IntPtr roundedRect, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In] Single strokeWidth, [In] ID2D1StrokeStyle strokeStyle);
+        void FillRoundedRectangle([In] IntPtr roundedRect, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush);
+        void DrawEllipse([In] IntPtr ellipse, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In] Single strokeWidth, [In] ID2D1StrokeStyle strokeStyle);
+        void FillEllipse([In] IntPtr ellipse, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush);
+        void DrawGeometry([In] IntPtr geometry, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In] Single strokeWidth, [In] ID2D1StrokeStyle strokeStyle);
+        void FillGeometry([In] IntPtr geometry, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush opacityBrush);
+        void FillMesh([In] IntPtr mesh, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush);
+        void FillOpacityMask([In] ID2D1Bitmap opacityMask, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush brush, [In] D2D1_OPACITY_MASK_CONTENT content, [In] IntPtr destinationRectangle, [In] IntPtr sourceRectangle);
+        void DrawBitmap([In] ID2D1Bitmap bitmap, [In] IntPtr destinationRectangle, [In] Single opacity, [In] D2D1_BITMAP_INTERPOLATION_MODE interpolationMode, [In] IntPtr sourceRectangle);
+        /// <summary>
+        /// stringLength counts UTF-16 code units, so passing str.Length matches the LPWStr
+        /// marshalling.
+        /// </summary>
+        void DrawText([In, MarshalAs(UnmanagedType.LPWStr)] string str, [In] UInt32 stringLength, [In] IntPtr textFormat, ref D2D1_RECT_F layoutRect, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush defaultFillBrush, [In] D2D1_DRAW_TEXT_OPTIONS options, [In] Int32 measuringMode);
+        void DrawTextLayout([In] D2D1_POINT_2F origin, [In] IntPtr textLayout, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush defaultFillBrush, [In] D2D1_DRAW_TEXT_OPTIONS options);
+        void DrawGlyphRun([In] D2D1_POINT_2F baselineOrigin, [In] IntPtr glyphRun, [In, MarshalAs(UnmanagedType.Interface)] ID2D1Brush foregroundBrush, [In] Int32 measuringMode);
+        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
+        void GetTransform([Out] out D2D1_MATRIX_3X2_F transform);
+        void SetAntialiasMode([In] D2D1_ANTIALIAS_MODE antialiasMode);
+        D2D1_ANTIALIAS_MODE GetAntialiasMode();
+        void SetTextAntialiasMode([In] D2D1_TEXT_ANTIALIAS_MODE textAntialiasMode);
+        D2D1_TEXT_ANTIALIAS_MODE GetTextAntialiasMode();
+        void SetTextRenderingParams([In] IntPtr textRenderingParams);
+        void GetTextRenderingParams([Out] out IntPtr textRenderingParams);
+        /// <summary>
+        /// Tags are stored and later reported by Flush and EndDraw, which helps locate the drawing
+        /// call that failed.
+        /// </summary>
+        void SetTags([In] UInt64 tag1, [In] UInt64 tag2);
+        void GetTags([Out] out UInt64 tag1, [Out] out UInt64 tag2);
+        void PushLayer([In] IntPtr layerParameters, [In] IntPtr layer);
+        void PopLayer();
+        /// <summary>
+        /// Flush keeps its HRESULT so a lost device can be handled without an exception.
+        /// </summary>
+        [PreserveSig]
+        Int32 Flush([Out] out UInt64 tag1, [Out] out UInt64 tag2);
+        void SaveDrawingState([In] IntPtr drawingStateBlock);
+        void RestoreDrawingState([In] IntPtr drawingStateBlock);
+        void PushAxisAlignedClip(ref D2D1_RECT_F clipRect, [In] D2D1_ANTIALIAS_MODE antialiasMode);
+        void PopAxisAlignedClip();
+        void Clear(ref D2D1_COLOR_F clearColor);
+        /// <summary>
+        /// BeginDraw must be paired with EndDraw; drawing calls are only valid between the two.
+        /// </summary>
+        void BeginDraw();
+        /// <summary>
+        /// EndDraw reports drawing errors here rather than at each call; tag1 and tag2 name the
+        /// first failing operation.
+        /// </summary>
+        [PreserveSig]
+        Int32 EndDraw([Out] out UInt64 tag1, [Out] out UInt64 tag2);
+        D2D1_PIXEL_FORMAT GetPixelFormat();
+        void SetDpi([In] Single dpiX, [In] Single dpiY);
+        void GetDpi([Out] out Single dpiX, [Out] out Single dpiY);
+        D2D1_SIZE_F GetSize();
+        D2D1_SIZE_U GetPixelSize();
+        UInt32 GetMaximumBitmapSize();
+        [PreserveSig]
+        Int32 IsSupported(ref D2D1_RENDER_TARGET_PROPERTIES renderTargetProperties);
+        /// <summary>
+        /// Returns the bitmap holding what was drawn off-screen, for later use with DrawBitmap on
+        /// another target.
+        /// </summary>
+        [PreserveSig]
+        Int32 GetBitmap([Out] out ID2D1Bitmap bitmap);
+    }
+}
