@@ -109,21 +109,14 @@ namespace WindowCapture.App
             }
         }
 
-        public void ShowNotification(string title, string message, ToolTipIcon icon = ToolTipIcon.Info, int timeout = 2000)
+        public static void ShowNotification(string title, string message, ToolTipIcon icon = ToolTipIcon.Info, int timeout = 2000)
         {
             bool isError = icon == ToolTipIcon.Error || icon == ToolTipIcon.Warning;
 
             // Toasts may be requested from other threads; they are marshalled onto the UI thread
-            // before showing.
-            if (hiddenForm != null && hiddenForm.InvokeRequired)
-            {
-                hiddenForm.BeginInvoke((Action)(() =>
-                    ToastNotification.Show(title, message, isError)));
-            }
-            else
-            {
-                ToastNotification.Show(title, message, isError);
-            }
+            // before showing, through the tray's hidden form or, when the editor runs without the
+            // tray, through the active form.
+            Integration.UiThread.Post(() => ToastNotification.Show(title, message, isError));
         }
 
         private void OnSubscription(object sender, EventArgs e)

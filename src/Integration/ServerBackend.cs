@@ -21,7 +21,7 @@ namespace WindowCapture.Integration
 	public static class ServerBackend
 	{
 		/// <summary>Адрес сервиса.</summary>
-		public static string BaseUrl = "https://api.service.example";
+		public static string BaseUrl = Environment.GetEnvironmentVariable("WINDOWCAPTURE_SERVER_URL") ?? "https://api.service.example";
 
 		public const string AppVersion = "2.1";
 
@@ -173,13 +173,15 @@ namespace WindowCapture.Integration
 		{
 			LicenseInfo info = LicenseInfo.Instance;
 			if (!info.HasKey) return;
+			// Read now: the caller may clear the stored key before the pool thread runs.
+			string key = info.Key;
 			// Runs on a pool thread so closing the window is not held up by the up to 90-second
 			// timeout; any failure is swallowed because the app is exiting anyway.
 			ThreadPool.QueueUserWorkItem(delegate
 			{
 				try
 				{
-					Post<EmptyRequest, StatusResponse>("/v1/release", new EmptyRequest(), delegate(StatusResponse resp, Result result) { });
+					Post<EmptyRequest, StatusResponse>("/v1/release", new EmptyRequest(), delegate(StatusResponse resp, Result result) { }, true, key);
 				}
 				catch
 				{
@@ -237,7 +239,7 @@ namespace WindowCapture.Integration
 		}
 
 		/// <summary>withKey=false для привязки - ключа ещё нет.</summary>
-		static Result Post<TReq, TResp>(string path, TReq payload, Action<TResp, Result> onOk, bool withKey) where TResp : class
+		static Result Post<TReq, TResp>(string path, TReq payload, Action<TResp, Result> onOk, bool withKey, string key = null) where TResp : class
 		{
 			var result = new Result();
 			LicenseInfo info = LicenseInfo.Instance;
@@ -253,7 +255,7 @@ namespace WindowCapture.Integration
 
 		// Link calls pass withKey=false because no key exists yet; every other call sends the
 		// stored key as a Bearer token.
-		if (withKey) request.Headers["Authorization"] = "Bearer " + info.Key;
+		if (withKey) request.Headers["Authorization"] = "Bearer " + (key ?? info.Key);
 				request.Headers["X-Device-Id"] = info.DeviceId;
 				request.Headers["X-App-Version"] = AppVersion;
 				// без экранирования кириллица уходит в заголовок исковерканной и сервис получает имя "??????"

@@ -1657,6 +1657,16 @@ namespace WindowCapture.UI
                 }
             }
 
+            // While Alt is held, the region that releasing it will add is previewed with a dashed
+            // highlight border.
+            if (editor.AltPressed && !editor.AutoDetectedRect.IsEmpty)
+            {
+                using (Pen previewPen = new Pen(Settings.HighlightBorderColor, Settings.HighlightBorderWidth) { DashStyle = DashStyle.Dash })
+                {
+                    g.DrawRectangle(previewPen, editor.AutoDetectedRect);
+                }
+            }
+
             foreach (var arr in Arrows)
             {
                 DrawArrowWithControlPoints(g, arr);

@@ -230,6 +230,8 @@ public class EditorForm : Form
             // and that must not destroy the cached copy.
             lock (imageCache) { imageCache[currentFileIndex] = (Bitmap)loaded.Clone(); }
         }
+        editorDetector = new Detector();
+        editorDetector.SetScreen(captured);
         CreateBlurredBitmap();
         InitFonts();
         InitializeForm();
@@ -1033,6 +1035,7 @@ public class EditorForm : Form
         {
             if (captured != null) captured.Dispose();
             captured = img;
+            editorDetector.SetScreen(captured);
             bounds = new Rectangle(0, 0, img.Width, img.Height);
             cropRect = bounds;
 
@@ -1889,7 +1892,7 @@ public class EditorForm : Form
 
         if (!AiService.IsReady)
         {
-            TrayApp.Instance.ShowNotification("Нет подписки", AiService.NotReadyMessage, ToolTipIcon.Warning, 6000);
+            TrayApp.ShowNotification("Нет подписки", AiService.NotReadyMessage, ToolTipIcon.Warning, 6000);
             quickAIInProgress = false;
             return;
         }
@@ -1899,7 +1902,7 @@ public class EditorForm : Form
         {
             string reason = WordIntegration.LastConnectError;
             if (string.IsNullOrEmpty(reason)) reason = "Откройте документ в Word — программа вставляет рисунки в уже открытый документ.";
-            TrayApp.Instance.ShowNotification("Word недоступен", reason, ToolTipIcon.Error, 7000);
+            TrayApp.ShowNotification("Word недоступен", reason, ToolTipIcon.Error, 7000);
             quickAIInProgress = false;
             return;
         }
@@ -1912,7 +1915,7 @@ public class EditorForm : Form
         var finalImage = canvas.GetFullCompositeImage();
         if (finalImage == null)
         {
-            TrayApp.Instance.ShowNotification("Ошибка", "Не удалось получить изображение", ToolTipIcon.Error, 2000);
+            TrayApp.ShowNotification("Ошибка", "Не удалось получить изображение", ToolTipIcon.Error, 2000);
             quickAIInProgress = false;
             return;
         }
@@ -1932,7 +1935,7 @@ public class EditorForm : Form
             finalImage.Dispose();
         }
 
-        TrayApp.Instance.ShowNotification("Обработка", "Генерация описания...", ToolTipIcon.Info, 2000);
+        TrayApp.ShowNotification("Обработка", "Генерация описания...", ToolTipIcon.Info, 2000);
 
         string previousContext = null;
         try
@@ -1962,7 +1965,7 @@ public class EditorForm : Form
                         return;
                     }
                 }
-                TrayApp.Instance.ShowNotification(
+                TrayApp.ShowNotification(
                     result.NeedsSubscription || result.IsBusyElsewhere ? "Подписка" : "Ошибка",
                     result.Message ?? "Не удалось получить описание",
                     result.NeedsSubscription || result.IsBusyElsewhere ? ToolTipIcon.Warning : ToolTipIcon.Error,
@@ -1983,14 +1986,14 @@ public class EditorForm : Form
                 string okMsg = "Добавлено в Word";
                 var statusText = AiService.StatusLine();
                 if (!string.IsNullOrEmpty(statusText)) okMsg += " · " + statusText;
-                TrayApp.Instance.ShowNotification("Готово", okMsg, ToolTipIcon.Info, 2000);
+                TrayApp.ShowNotification("Готово", okMsg, ToolTipIcon.Info, 2000);
                 // On success the guard is not reset, because the form is closing.
                 if (IsHandleCreated && !IsDisposed) BeginInvoke(new Action(Close));
             }
             else
             {
                 string reason = WordIntegration.LastConnectError;
-                TrayApp.Instance.ShowNotification("Ошибка",
+                TrayApp.ShowNotification("Ошибка",
                     string.IsNullOrEmpty(reason) ? "Не удалось вставить в Word" : reason,
                     ToolTipIcon.Error, 7000);
                 quickAIInProgress = false;
@@ -1999,7 +2002,7 @@ public class EditorForm : Form
             imageToSend.Dispose();
         }, model =>
         {
-            TrayApp.Instance.ShowNotification("Смена модели", "Пробую: " + model, ToolTipIcon.Info, 2000);
+            TrayApp.ShowNotification("Смена модели", "Пробую: " + model, ToolTipIcon.Info, 2000);
         }, takeover);
     }
 

@@ -371,7 +371,7 @@ namespace WindowCapture.UI
             btnInsert.Enabled = true;
         }
 
-        private void BtnInsert_Click(object sender, EventArgs e)
+        internal void BtnInsert_Click(object sender, EventArgs e)
         {
             // Covers an empty list, since the Enter shortcut can call this even while the Insert
             // button is disabled.
