@@ -76,6 +76,10 @@ namespace WindowCapture.App
             // StatusChanged.
             trayIcon.Text = "Autoformat\nНажмите " + Models.Settings.ActivationKeyName + " для снимка";
             trayIcon.DoubleClick += (s, e) => OnSettings(null, EventArgs.Empty);
+
+            // The silent licence check runs once at start-up; its outcome reaches the tray's text
+            // through the same path as the controller's status.
+            Integration.AiService.RefreshLicenseAsync(r => Controller_StatusChanged(Integration.AiService.StatusLine()));
         }
 
         private Icon CreateIcon()
