@@ -29,7 +29,7 @@ namespace WindowCapture.UI
             btnBubbleFillColor, btnBubbleBorderColor, btnBlurTintColor;
         private DarkNumeric numArrowWidth, numDimAlpha, numBlurRadius, numMotionBlurDistance,
             numFeatherWidth, numBlurTintAlpha, numCornerRadius, numHintsFadeAfter;
-        private CheckBox chkShowHighlightBorder, chkShowWindowBorder, chkAutoFitToWindow, chkShowHints;
+        private CheckBox chkShowHighlightBorder, chkShowWindowBorder, chkAutoFitToWindow, chkShowHints, chkEnableFadeBlur;
 
         /// <summary>Key chosen through "Изменить…", applied only on save.</summary>
         private Keys? capturedKey;
@@ -43,7 +43,7 @@ namespace WindowCapture.UI
             StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false;
             BackColor = DarkBg;
-            Size = new Size(680, 500);
+            Size = new Size(680, 530);
             DoubleBuffered = true;
 
             BuildTitleBar();
@@ -94,6 +94,8 @@ namespace WindowCapture.UI
             y += 28;
             chkAutoFitToWindow = AddCheckBox("Вписывать снимок в окно", "AutoFitToWindow", leftX, y);
             chkShowHints = AddCheckBox("Подсказки на экране", "ShowHints", rightX, y);
+            y += 28;
+            chkEnableFadeBlur = AddCheckBox("Плавный переход размытия вокруг", "EnableFadeBlur", leftX, y);
 
             BuildButtonBar();
             ShowValues();
@@ -136,6 +138,7 @@ namespace WindowCapture.UI
             chkShowWindowBorder.Checked = Settings.ShowWindowBorder;
             chkAutoFitToWindow.Checked = Settings.AutoFitToWindow;
             chkShowHints.Checked = Settings.ShowHints;
+            chkEnableFadeBlur.Checked = Settings.EnableFadeBlur;
         }
 
         /// <summary>
@@ -219,6 +222,7 @@ namespace WindowCapture.UI
             Settings.ShowWindowBorder = chkShowWindowBorder.Checked;
             Settings.AutoFitToWindow = chkAutoFitToWindow.Checked;
             Settings.ShowHints = chkShowHints.Checked;
+            Settings.EnableFadeBlur = chkEnableFadeBlur.Checked;
 
             Settings.Save();
             DialogResult = DialogResult.OK;

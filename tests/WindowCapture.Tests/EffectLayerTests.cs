@@ -6,6 +6,7 @@ using Xunit;
 
 namespace WindowCapture.Tests
 {
+    [Collection("Settings")]
     public class EffectLayerTests
     {
         private static readonly Rectangle Target = new Rectangle(20, 10, 24, 18);

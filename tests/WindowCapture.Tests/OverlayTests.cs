@@ -12,6 +12,7 @@ using Xunit;
 
 namespace WindowCapture.Tests
 {
+    [Collection("Settings")]
     public class OverlayTests
     {
         [Theory]

@@ -51,6 +51,7 @@ namespace WindowCapture.Tests
         public void LoadSkipsBadLinesAndReadsCommaDecimals()
         {
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            Settings.ResetDefaults();
             Directory.CreateDirectory(Dir);
             File.WriteAllLines(Path.Combine(Dir, "settings.ini"), new[]
             {
