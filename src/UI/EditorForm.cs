@@ -1510,8 +1510,9 @@ public class EditorForm : Form
                 altPressed = true;
                 canvas.Cursor = Cursors.Cross;
                 Point mousePos = canvas.PointToClient(Cursor.Position);
-                // The canvas position is divided by the zoom to get image pixels for the detector.
-                Point imgMousePos = new Point((int)(mousePos.X / zoomLevel), (int)(mousePos.Y / zoomLevel));
+                // The canvas position goes through the canvas's viewport transform to get image
+                // pixels for the detector, as the canvas's own mouse moves do.
+                Point imgMousePos = new Point((int)((mousePos.X - canvas.DrawX) / canvas.DrawScale), (int)((mousePos.Y - canvas.DrawY) / canvas.DrawScale));
                 UpdateAutoDetect(imgMousePos);
                 canvas.Invalidate();
             }
