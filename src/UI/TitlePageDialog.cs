@@ -234,7 +234,7 @@ namespace WindowCapture.UI {
             lblError.Text = "";
 
             if (string.IsNullOrEmpty(txtTemplate.Text) || !System.IO.File.Exists(txtTemplate.Text)) {
-                lblError.Text = "Выберите файл-шаблон. Это ваш обычный титульный лист, в котором вместо данных стоят метки вида %ТЕМА%.";
+                lblError.Text = "Выберите файл-шаблон с метками %WORKNUMBER%, %DISCIPLINE%, %TOPIC%, %STUDENT%, %GROUP%, %TEACHER%.";
                 return;
             }
 
