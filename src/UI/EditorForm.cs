@@ -1075,9 +1075,10 @@ public class EditorForm : Form
             {
                 foreach (int dir in new[] { -1, 1 })
                 {
-                    // The index wraps around the folder. For example, with 8 files, current index
-                    // 1, offset 3 and direction -1: (1 - 3 + 8) % 8 = 6.
-                    int idx = (curIdx + offset * dir + folderFiles.Length) % folderFiles.Length;
+                    // The index wraps around the folder, also when the offset exceeds the file
+                    // count. For example, with 8 files, current index 1, offset 3 and direction
+                    // -1: ((1 - 3) % 8 + 8) % 8 = 6.
+                    int idx = ((curIdx + offset * dir) % folderFiles.Length + folderFiles.Length) % folderFiles.Length;
                     lock (imageCache) { if (imageCache.ContainsKey(idx)) continue; }
                     string ext = Path.GetExtension(folderFiles[idx]).ToLowerInvariant();
                     if (VideoExtensions.Contains(ext) || AudioExtensions.Contains(ext)) continue;
