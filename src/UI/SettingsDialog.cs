@@ -2,13 +2,15 @@ using System;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using WindowCapture.Integration;
 using WindowCapture.Models;
 
 namespace WindowCapture.UI
 {
     /// <summary>
-    /// Borderless dark dialog for the capture key, the colours, sizes and switches. The controls
-    /// hold the edits; "Сохранить" writes them to Settings and settings.ini, Cancel drops them.
+    /// Borderless dark dialog for the capture key, the colours, sizes and switches, with a way to
+    /// the subscription and, in developer mode, the Gemini key. The controls hold the edits;
+    /// "Сохранить" writes them to Settings and settings.ini, Cancel drops them.
     /// </summary>
     public class SettingsDialog : Form
     {
@@ -30,6 +32,8 @@ namespace WindowCapture.UI
         private DarkNumeric numArrowWidth, numDimAlpha, numBlurRadius, numMotionBlurDistance,
             numFeatherWidth, numBlurTintAlpha, numCornerRadius, numHintsFadeAfter;
         private CheckBox chkShowHighlightBorder, chkShowWindowBorder, chkAutoFitToWindow, chkShowHints, chkEnableFadeBlur;
+        /// <summary>Developer's Gemini key; only in DirectKey mode, otherwise null.</summary>
+        private TextBox txtGeminiKey;
 
         /// <summary>Key chosen through "Изменить…", applied only on save.</summary>
         private Keys? capturedKey;
@@ -61,6 +65,12 @@ namespace WindowCapture.UI
                 }
             };
             Controls.Add(btnChangeKey);
+            var btnSubscription = CreateButton("Подписка…", Width - Pad - 130, y, 130, 28, false);
+            btnSubscription.Click += (s, e) =>
+            {
+                using (var f = new SubscriptionForm()) f.ShowDialog(this);
+            };
+            Controls.Add(btnSubscription);
             y += 48;
 
             int leftX = Pad;
@@ -96,6 +106,23 @@ namespace WindowCapture.UI
             chkShowHints = AddCheckBox("Подсказки на экране", "ShowHints", rightX, y);
             y += 28;
             chkEnableFadeBlur = AddCheckBox("Плавный переход размытия вокруг", "EnableFadeBlur", leftX, y);
+
+            if (AiService.Mode == AiService.Backend.DirectKey)
+            {
+                y += 40;
+                AddLabel("Ключ Gemini", leftX, y + 4, TextColor);
+                txtGeminiKey = new TextBox
+                {
+                    Location = new Point(leftX + 150, y),
+                    Width = Width - Pad - (leftX + 150),
+                    BorderStyle = BorderStyle.FixedSingle,
+                    BackColor = DarkField,
+                    ForeColor = TextColor,
+                    Font = new Font("Segoe UI", 9.5f)
+                };
+                Controls.Add(txtGeminiKey);
+                Height += 40;
+            }
 
             BuildButtonBar();
             ShowValues();
@@ -225,6 +252,12 @@ namespace WindowCapture.UI
             Settings.EnableFadeBlur = chkEnableFadeBlur.Checked;
 
             Settings.Save();
+
+            if (txtGeminiKey != null && txtGeminiKey.Text.Trim().Length > 0)
+            {
+                TitlePageData.Instance.Gemini.AddApiKey(txtGeminiKey.Text.Trim());
+                TitlePageData.Instance.Save();
+            }
             DialogResult = DialogResult.OK;
             Close();
         }

@@ -20,6 +20,7 @@ namespace WindowCapture.Tests
         public int StatusCode = 200;
         public string Body = "";
         public string LastPath;
+        public string LastAuthorization;
 
         public CannedServer()
         {
@@ -45,6 +46,7 @@ namespace WindowCapture.Tests
                 while (true)
                 {
                     HttpListenerContext ctx = listener.GetContext();
+                    LastAuthorization = ctx.Request.Headers["Authorization"];
                     LastPath = ctx.Request.Url.AbsolutePath;
                     byte[] bytes = Encoding.UTF8.GetBytes(Body);
                     ctx.Response.StatusCode = StatusCode;
