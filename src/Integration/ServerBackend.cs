@@ -439,7 +439,7 @@ namespace WindowCapture.Integration
 		// ---------------------------------------------------------------
 		// JSON - DataContract, без внешних зависимостей и Newtonsoft
 
-		static string Serialize<T>(T value)
+		internal static string Serialize<T>(T value)
 		{
 			var ser = new DataContractJsonSerializer(typeof(T));
 			using (var ms = new MemoryStream())
@@ -449,7 +449,7 @@ namespace WindowCapture.Integration
 			}
 		}
 
-		static T Deserialize<T>(string json) where T : class
+		internal static T Deserialize<T>(string json) where T : class
 		{
 			// Null or empty text returns null instead of letting the serializer throw on an empty
 			// stream.
