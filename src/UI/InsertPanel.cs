@@ -136,7 +136,7 @@ namespace WindowCapture.UI
         private void TitlePage_Click(object sender, EventArgs e)
         {
             if (ChosenDocument() == null) return;
-            using (var dlg = new TitlePageDialog()) dlg.ShowDialog(FindForm());
+            using (var dlg = new TitlePageDialog()) dlg.ShowDialog(owner);
         }
 
         private void Format_Click(object sender, EventArgs e)
