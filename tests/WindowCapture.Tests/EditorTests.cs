@@ -92,6 +92,20 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void LeftClickInAHighlightBlursItsInsideInTheExport()
+        {
+            Drag(MouseButtons.Left, new Point(90, 70), new Point(270, 150));
+            Mouse("OnMouseDown", MouseButtons.Left, new Point(180, 120));
+            Mouse("OnMouseUp", MouseButtons.Left, new Point(180, 120));
+
+            using (Bitmap result = canvas.GetFullCompositeImage())
+            {
+                // The button's one-pixel border inside the highlight is smeared by the blur.
+                Assert.NotEqual(Color.FromArgb(200, 200, 200).ToArgb(), result.GetPixel(100, 110).ToArgb());
+            }
+        }
+
+        [Fact]
         public void HoldingAltInTheViewerPreviewsTheRegionAndReleaseAddsIt()
         {
             Cursor.Position = canvas.PointToScreen(ToCanvas(new Point(180, 110)));
