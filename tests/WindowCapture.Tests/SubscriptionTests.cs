@@ -55,13 +55,6 @@ namespace WindowCapture.Tests
         }
     }
 
-    /// <summary>
-    /// Tests sharing LicenseInfo.Instance and AiService.Mode. They run alone: a modal window here
-    /// (Mono's MessageBox, SubscriptionForm) disables the other tests' forms, and theirs ours.
-    /// </summary>
-    [CollectionDefinition("LicenseStore", DisableParallelization = true)]
-    public class LicenseStoreCollection { }
-
     /// <summary>The subscription service's answers come from a listener that refuses every key.</summary>
     [Collection("LicenseStore")]
     public class SubscriptionTests : IDisposable

@@ -1,6 +1,11 @@
 using System;
 using System.IO;
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// Mono's WinForms shares one display connection: a modal window on one test thread disables the
+// forms of every other, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace System.Runtime.CompilerServices
 {
