@@ -16,9 +16,7 @@ namespace WindowCapture.UI
     public class InsertPanel : Panel
     {
         private static readonly Color StripBg = Color.FromArgb(40, 40, 45);
-        private static readonly Color DarkField = Color.FromArgb(50, 50, 55);
         private static readonly Color BorderColor = Color.FromArgb(60, 60, 65);
-        private static readonly Color TextColor = Color.FromArgb(230, 230, 230);
         private static readonly Color DimTextColor = Color.FromArgb(140, 140, 140);
 
         private readonly EditorForm owner;
@@ -47,9 +45,14 @@ namespace WindowCapture.UI
             {
                 using (var pen = new Pen(BorderColor)) e.Graphics.DrawLine(pen, 0, 0, strip.Width, 0);
             };
-            strip.Controls.Add(CreateButton("Титульный лист…", 24, 150, TitlePage_Click));
-            strip.Controls.Add(CreateButton("Оформить по ГОСТ", 184, 160, Format_Click));
-            btnRephrase = CreateButton("Переписать тексты", 354, 160, Rephrase_Click);
+            var btnTitlePage = WordExportDialog.CreateButton("Титульный лист…", 24, 12, 150, 34, false);
+            btnTitlePage.Click += TitlePage_Click;
+            var btnFormat = WordExportDialog.CreateButton("Оформить по ГОСТ", 184, 12, 160, 34, false);
+            btnFormat.Click += Format_Click;
+            btnRephrase = WordExportDialog.CreateButton("Переписать тексты", 354, 12, 160, 34, false);
+            btnRephrase.Click += Rephrase_Click;
+            strip.Controls.Add(btnTitlePage);
+            strip.Controls.Add(btnFormat);
             strip.Controls.Add(btnRephrase);
             lblJob = new Label
             {
@@ -219,29 +222,6 @@ namespace WindowCapture.UI
                 int replaced = WordIntegration.ApplyReplacements(doc, items);
                 TrayApp.ShowNotification("Готово", "Заменено текстов: " + replaced, ToolTipIcon.Info, 3000);
             }, takeover);
-        }
-
-        /// <summary>
-        /// A secondary button as WordExportDialog makes them.
-        /// </summary>
-        private static Button CreateButton(string text, int x, int width, EventHandler click)
-        {
-            var btn = new Button
-            {
-                Text = text,
-                Location = new Point(x, 12),
-                Size = new Size(width, 34),
-                FlatStyle = FlatStyle.Flat,
-                FlatAppearance = { BorderSize = 1, BorderColor = BorderColor },
-                BackColor = DarkField,
-                ForeColor = TextColor,
-                Font = new Font("Segoe UI", 9.5f),
-                Cursor = Cursors.Hand,
-            };
-            btn.MouseEnter += (s, e) => btn.BackColor = Color.FromArgb(60, 60, 65);
-            btn.MouseLeave += (s, e) => btn.BackColor = DarkField;
-            btn.Click += click;
-            return btn;
         }
     }
 }

@@ -18,7 +18,6 @@ namespace WindowCapture.UI
         private static readonly Color DarkPanel = Color.FromArgb(40, 40, 45);
         private static readonly Color DarkField = Color.FromArgb(50, 50, 55);
         private static readonly Color AccentColor = Color.FromArgb(86, 156, 214);
-        private static readonly Color AccentHover = Color.FromArgb(100, 170, 230);
         private static readonly Color TextColor = Color.FromArgb(230, 230, 230);
         private static readonly Color DimTextColor = Color.FromArgb(140, 140, 140);
         private static readonly Color BorderColor = Color.FromArgb(60, 60, 65);
@@ -56,7 +55,7 @@ namespace WindowCapture.UI
             AddLabel("Клавиша снимка", Pad, y + 4, TextColor);
             lblKey = AddLabel("", Pad + 150, y + 2, AccentColor);
             lblKey.Font = new Font("Segoe UI Semibold", 11);
-            var btnChangeKey = CreateButton("Изменить…", Pad + 210, y, 110, 28, false);
+            var btnChangeKey = WordExportDialog.CreateButton("Изменить…", Pad + 210, y, 110, 28, false);
             btnChangeKey.Click += (s, e) =>
             {
                 using (var dialog = new KeyCaptureDialog("снимка экрана"))
@@ -65,7 +64,7 @@ namespace WindowCapture.UI
                 }
             };
             Controls.Add(btnChangeKey);
-            var btnSubscription = CreateButton("Подписка…", Width - Pad - 130, y, 130, 28, false);
+            var btnSubscription = WordExportDialog.CreateButton("Подписка…", Width - Pad - 130, y, 130, 28, false);
             btnSubscription.Click += (s, e) =>
             {
                 using (var f = new SubscriptionForm()) f.ShowDialog(this);
@@ -301,8 +300,8 @@ namespace WindowCapture.UI
             titleBar.Controls.Add(btnClose);
             Controls.Add(titleBar);
 
-            MakeDraggable(titleBar);
-            MakeDraggable(lblTitle);
+            MakeDraggable(this, titleBar);
+            MakeDraggable(this, lblTitle);
         }
 
         private void BuildButtonBar()
@@ -314,15 +313,15 @@ namespace WindowCapture.UI
                     e.Graphics.DrawLine(pen, 0, 0, bar.Width, 0);
             };
 
-            var btnDefaults = CreateButton("По умолчанию", Pad, 12, 130, 32, false);
+            var btnDefaults = WordExportDialog.CreateButton("По умолчанию", Pad, 12, 130, 32, false);
             btnDefaults.Click += (s, e) => ShowDefaults();
             bar.Controls.Add(btnDefaults);
 
-            var btnCancel = CreateButton("Отмена", Width - Pad - 220, 12, 100, 32, false);
+            var btnCancel = WordExportDialog.CreateButton("Отмена", Width - Pad - 220, 12, 100, 32, false);
             btnCancel.Click += (s, e) => Cancel();
             bar.Controls.Add(btnCancel);
 
-            var btnSave = CreateButton("Сохранить", Width - Pad - 110, 12, 110, 32, true);
+            var btnSave = WordExportDialog.CreateButton("Сохранить", Width - Pad - 110, 12, 110, 32, true);
             btnSave.Click += (s, e) => Save();
             bar.Controls.Add(btnSave);
 
@@ -428,38 +427,17 @@ namespace WindowCapture.UI
             return chk;
         }
 
-        private Button CreateButton(string text, int x, int y, int width, int height, bool isPrimary)
-        {
-            var btn = new Button
-            {
-                Text = text,
-                Location = new Point(x, y),
-                Size = new Size(width, height),
-                FlatStyle = FlatStyle.Flat,
-                FlatAppearance = { BorderSize = 1, BorderColor = isPrimary ? AccentColor : BorderColor },
-                BackColor = isPrimary ? AccentColor : DarkField,
-                ForeColor = TextColor,
-                Font = new Font("Segoe UI", 9.5f),
-                Cursor = Cursors.Hand
-            };
-            Color normal = btn.BackColor;
-            Color hover = isPrimary ? AccentHover : Color.FromArgb(60, 60, 65);
-            btn.MouseEnter += (s, e) => btn.BackColor = hover;
-            btn.MouseLeave += (s, e) => btn.BackColor = normal;
-            return btn;
-        }
-
         /// <summary>
-        /// Moves the borderless dialog while the left button drags the given control.
+        /// Moves the borderless form while the left button drags the given control.
         /// </summary>
-        private void MakeDraggable(Control control)
+        internal static void MakeDraggable(Form form, Control control)
         {
             bool dragging = false;
             Point start = Point.Empty;
             control.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left) { dragging = true; start = e.Location; } };
             control.MouseMove += (s, e) =>
             {
-                if (dragging) Location = new Point(Location.X + e.X - start.X, Location.Y + e.Y - start.Y);
+                if (dragging) form.Location = new Point(form.Location.X + e.X - start.X, form.Location.Y + e.Y - start.Y);
             };
             control.MouseUp += (s, e) => dragging = false;
         }

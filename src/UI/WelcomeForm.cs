@@ -55,8 +55,8 @@ namespace WindowCapture.UI
             };
             titleBar.Controls.Add(lblTitle);
             Controls.Add(titleBar);
-            MakeDraggable(titleBar);
-            MakeDraggable(lblTitle);
+            SettingsDialog.MakeDraggable(this, titleBar);
+            SettingsDialog.MakeDraggable(this, lblTitle);
 
             const int margin = 24;
             int y = 56;
@@ -146,21 +146,6 @@ namespace WindowCapture.UI
                 using (var pen = new Pen(BorderColor))
                     e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
             };
-        }
-
-        /// <summary>
-        /// Moves the borderless window while the left button drags the given control.
-        /// </summary>
-        private void MakeDraggable(Control control)
-        {
-            bool dragging = false;
-            Point start = Point.Empty;
-            control.MouseDown += (s, e) => { if (e.Button == MouseButtons.Left) { dragging = true; start = e.Location; } };
-            control.MouseMove += (s, e) =>
-            {
-                if (dragging) Location = new Point(Location.X + e.X - start.X, Location.Y + e.Y - start.Y);
-            };
-            control.MouseUp += (s, e) => dragging = false;
         }
     }
 }

@@ -458,7 +458,7 @@ namespace WindowCapture.UI
             return tb;
         }
 
-        private Button CreateButton(string text, int x, int y, int width, int height, bool isPrimary)
+        internal static Button CreateButton(string text, int x, int y, int width, int height, bool isPrimary)
         {
             var btn = new Button
             {
