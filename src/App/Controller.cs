@@ -182,6 +182,8 @@ namespace WindowCapture.App
 
             active = true;
             expandLevel = 0;
+            // Forgets the previous capture's position, so the first Idle pass detects at once.
+            lastCur = new Point(int.MinValue, int.MinValue);
 
             // Capture the whole desktop — every connected monitor — as one surface.
             // The capture area can start at negative coordinates (monitors left of or

@@ -15,6 +15,9 @@ namespace WindowCapture.Detection
         // A side of a rectangle counts as bounded when this share of its length lies on a boundary;
         // text, icons and rounded corners leave gaps, a real border does not.
         private const double BoundedShare = 0.7;
+        // The boundary must also reach both ends of the side, give or take a rounded corner of up to
+        // this many pixels: the edge of an inner element that spans most of the side does not.
+        private const int CornerGap = 16;
         // Areas narrower or lower than this (glyph strokes, holes in letters, separator lines) are
         // not elements of their own; detection goes on to the next enclosing one.
         private const int MinSize = 6;
@@ -107,21 +110,30 @@ namespace WindowCapture.Detection
             return l == 0 && t == 0 && r == width - 1 && b == height - 1;
         }
 
-        // Whether the boundary between column x-1 and column x covers enough of rows t..b (the
-        // image border always does).
+        // Whether the boundary between column x-1 and column x covers enough of rows t..b and
+        // reaches both ends (the image border always does).
         private bool ColumnBounded(int x, int t, int b)
         {
             if (x <= 0 || x >= width) return true;
-            int col = x * (height + 1);
-            return vPre[col + b + 1] - vPre[col + t] >= BoundedShare * (b - t + 1);
+            return Bounded(vPre, x * (height + 1), t, b);
         }
 
-        // Whether the boundary between row y-1 and row y covers enough of columns l..r.
+        // Whether the boundary between row y-1 and row y covers enough of columns l..r and reaches
+        // both ends.
         private bool RowBounded(int y, int l, int r)
         {
             if (y <= 0 || y >= height) return true;
-            int row = y * (width + 1);
-            return hPre[row + r + 1] - hPre[row + l] >= BoundedShare * (r - l + 1);
+            return Bounded(hPre, y * (width + 1), l, r);
+        }
+
+        // Whether the boundary whose prefix counts begin at pre[start] covers enough of from..to
+        // and lies within CornerGap of each end.
+        private static bool Bounded(int[] pre, int start, int from, int to)
+        {
+            int n = to - from + 1, corner = Math.Min(CornerGap, n);
+            int first = pre[start + from], last = pre[start + to + 1];
+            return last - first >= BoundedShare * n
+                && pre[start + from + corner] > first && last > pre[start + to + 1 - corner];
         }
 
         // Moves every side outwards until all four lie on a boundary. A side stopped by a short

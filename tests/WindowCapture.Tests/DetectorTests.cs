@@ -68,6 +68,38 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void AnInnerEdgeShortOfTheSideEndsDoesNotStopIt()
+        {
+            // The lower child spans about four fifths of the panel's width: its top edge covers
+            // most of the panel's side but reaches neither end of it. The panel's corners are
+            // rounded, so its own edges stop short of the ends too.
+            var upper = new Rectangle(80, 60, 160, 50);
+            using (var bmp = new Bitmap(480, 360))
+            {
+                using (Graphics g = Graphics.FromImage(bmp))
+                using (var rounded = new GraphicsPath())
+                {
+                    g.Clear(Color.FromArgb(240, 240, 240));
+                    int d = 20;
+                    rounded.AddArc(Panel.Left, Panel.Top, d, d, 180, 90);
+                    rounded.AddArc(Panel.Right - d - 1, Panel.Top, d, d, 270, 90);
+                    rounded.AddArc(Panel.Right - d - 1, Panel.Bottom - d - 1, d, d, 0, 90);
+                    rounded.AddArc(Panel.Left, Panel.Bottom - d - 1, d, d, 90, 90);
+                    rounded.CloseFigure();
+                    g.FillPath(Brushes.White, rounded);
+                    using (var pen = new Pen(Color.FromArgb(51, 51, 51))) g.DrawPath(pen, rounded);
+                    Box(g, upper, Color.FromArgb(60, 110, 200), Color.FromArgb(60, 110, 200));
+                    Box(g, new Rectangle(72, 150, 256, 90), Color.FromArgb(240, 220, 90), Color.FromArgb(240, 220, 90));
+                }
+                var detector = new Detector();
+                detector.SetScreen(bmp);
+                var inUpper = new Point(150, 80);
+                AssertNear(upper, Bounds(detector, inUpper, 0));
+                AssertNear(Panel, Bounds(detector, inUpper, 1));
+            }
+        }
+
+        [Fact]
         public void BackgroundGivesWholeImageAndOutsideOrReleasedGivesNull()
         {
             using (Bitmap bmp = DrawScreen())

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -111,6 +112,24 @@ namespace WindowCapture.Tests
                 overlay.Reset();
             }
             Assert.Equal(new[] { media }, found);
+        }
+
+        [Fact]
+        public void RightPressRepaintsTheHighlightItReplaces()
+        {
+            Rectangle button = new Rectangle(150, 150, 100, 50);
+            var repainted = new List<Rectangle>();
+            using (var overlay = new TestOverlay())
+            using (var path = new GraphicsPath())
+            {
+                overlay.ShowWithScreenshot(new Bitmap(400, 300, PixelFormat.Format32bppArgb));
+                path.AddRectangle(button);
+                overlay.SetRegion(path, 0);
+                overlay.Invalidated += (s, e) => repainted.Add(e.InvalidRect);
+                overlay.Press(MouseButtons.Right, 20, 20);
+                overlay.Reset();
+            }
+            Assert.Contains(repainted, r => r.Contains(button));
         }
 
         private class TestOverlay : FrozenOverlay
