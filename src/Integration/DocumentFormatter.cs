@@ -449,6 +449,7 @@ namespace WindowCapture.Integration
             object paragraphs, List<CaptionRef> captions, Report report)
         {
             Dictionary<int, int> map = new Dictionary<int, int>();
+            HashSet<int> claimed = new HashSet<int>();
             for (int n = 0; n < captions.Count; n++)
             {
                 CaptionRef c = captions[n];
@@ -461,6 +462,9 @@ namespace WindowCapture.Integration
                 // The new number is the caption's position in document order. For example,
                 // captions numbered 1, 3, 4 become 1, 2, 3, which gives the map {3→2, 4→3}.
                 int newNo = n + 1;
+                // The first caption in document order with an old number decides where references
+                // to that number point.
+                bool first = claimed.Add(oldNo);
                 // A caption that already carries its correct number is neither rewritten nor put
                 // in the map, so references to it are left alone.
                 if (oldNo == newNo) continue;
@@ -480,9 +484,7 @@ namespace WindowCapture.Integration
                     Com.TrySet(range, "End", end - 1);
                     Com.TrySet(range, "Text", text);
 
-                    // If two captions share an old number, the first one in document order decides
-                    // where references to that number point.
-                    if (!map.ContainsKey(oldNo)) map[oldNo] = newNo;
+                    if (first) map[oldNo] = newNo;
                     report.FiguresRenumbered++;
                 }
                 catch (Exception ex)

@@ -79,9 +79,10 @@ namespace WindowCapture.Integration
                                         }
                                     } catch {
                                         // If redrawing fails, decoding the same bytes directly as
-                                        // a Bitmap is tried before moving to the next candidate.
+                                        // a Bitmap is tried before moving to the next candidate;
+                                        // it is copied so it does not need the stream.
                                         ms.Position = 0;
-                                        try { return new Bitmap(ms); } catch { }
+                                        try { using (Bitmap b = new Bitmap(ms)) return new Bitmap(b); } catch { }
                                     }
                                 }
                             }
@@ -109,7 +110,8 @@ namespace WindowCapture.Integration
                 List<DocElement> elements = ParseDocx(filePath);
                 if (elements == null || elements.Count == 0) return null;
 
-                return RenderElements(elements, maxHeight);
+                try { return RenderElements(elements, maxHeight); }
+                finally { foreach (DocElement e in elements) if (e.Image != null) e.Image.Dispose(); }
             }
             catch
             {
@@ -201,7 +203,8 @@ namespace WindowCapture.Integration
                     {
                         XmlAttribute idAttr = node.Attributes["Id"];
                         XmlAttribute targetAttr = node.Attributes["Target"];
-                        if (idAttr != null && targetAttr != null)
+                        // External targets are addresses, not parts of the package.
+                        if (idAttr != null && targetAttr != null && node.Attributes["TargetMode"]?.Value != "External")
                         {
                             map[idAttr.Value] = targetAttr.Value;
                         }
@@ -288,8 +291,10 @@ namespace WindowCapture.Integration
                         try
                         {
                             using (MemoryStream ms = new MemoryStream(imageMap[imageRef]))
+                            using (Bitmap decoded = new Bitmap(ms))
                             {
-                                elem.Image = new Bitmap(ms);
+                                // A copy, since a bitmap still reads from the stream it came from.
+                                elem.Image = new Bitmap(decoded);
                             }
                         }
                         catch { }

@@ -237,6 +237,10 @@ namespace WindowCapture.Integration
                     description = description.Replace("%PICNUM%", nextFigNum.ToString());
                 }
 
+                // Selection belongs to the active window, so the selected document is activated
+                // first. Otherwise the text would go into whichever document is active.
+                doc.GetType().InvokeMember("Activate",
+                    BindingFlags.InvokeMethod, null, doc, null);
                 object selection = app.GetType().InvokeMember("Selection",
                     BindingFlags.GetProperty, null, app, null);
 
@@ -1142,13 +1146,12 @@ namespace WindowCapture.Integration
                         int dashPos = -1;
                         string[] dashes = new string[] { " — ", " – ", " - " };
                         string dashUsed = null;
-                        // The dashes are tried in this order and the first one found wins. A
-                        // caption typed with a hyphen is matched only when it has no em or en dash
-                        // before it.
+                        // The dash nearest the start wins, so a dash inside the title itself is
+                        // left alone.
                         foreach (string d in dashes)
                         {
-                            dashPos = origText.IndexOf(d);
-                            if (dashPos >= 0) { dashUsed = d; break; }
+                            int pos = origText.IndexOf(d);
+                            if (pos >= 0 && (dashPos < 0 || pos < dashPos)) { dashPos = pos; dashUsed = d; }
                         }
 
                         if (dashPos >= 0 && dashUsed != null)

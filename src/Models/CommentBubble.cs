@@ -212,7 +212,9 @@ namespace WindowCapture.Models
         
         private void DrawOvalWithTail(GraphicsPath path, Rectangle rect, Point tailAttach)
         {
-            // Эллипс
+            // Эллипс; the tail overlaps it, so both are wound the same way and filled by winding,
+            // which keeps the overlap filled.
+            path.FillMode = FillMode.Winding;
             path.AddEllipse(rect);
             
             // Рисуем треугольный уголок от точки прилегания на контуре к TailPoint
@@ -236,11 +238,15 @@ namespace WindowCapture.Models
             float x2 = cx + rx * (float)Math.Cos(angle + 0.3f);
             float y2 = cy + ry * (float)Math.Sin(angle + 0.3f);
             
-            path.AddPolygon(new PointF[] { 
+            PointF[] tail = new PointF[] {
                 new PointF(x1, y1), 
                 new PointF(TailPoint.X, TailPoint.Y), 
                 new PointF(x2, y2) 
-            });
+            };
+            // The tail runs clockwise on screen. The ellipse starts at its right end, and when it
+            // runs upward from there it is anticlockwise, so the tail is turned round to match.
+            if (path.PathPoints[1].Y < path.PathPoints[0].Y) Array.Reverse(tail);
+            path.AddPolygon(tail);
         }
         
         private void DrawRectWithTail(GraphicsPath path, Rectangle rect, Point tailAttach)

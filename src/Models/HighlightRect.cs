@@ -33,11 +33,11 @@ namespace WindowCapture.Models
         /// </summary>
         public int GetScaledBlurRadius(int imageWidth)
         {
-            // This reads Settings.BlurRadius, not the instance BlurRadius. Example: a width of
-            // twice ReferenceResolution with a radius of 5 gives 10. The result is never below 1,
-            // even for width 0.
+            // This reads the rectangle's own BlurRadius. Example: a width of twice
+            // ReferenceResolution with a radius of 5 gives 10. The result is never below 1, even
+            // for width 0.
             float scale = (float)imageWidth / Settings.ReferenceResolution;
-            int scaled = (int)Math.Round(Settings.BlurRadius * scale);
+            int scaled = (int)Math.Round(BlurRadius * scale);
             return Math.Max(1, scaled);
         }
         

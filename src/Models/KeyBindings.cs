@@ -36,8 +36,8 @@ namespace WindowCapture.Models
         public static MouseButtons RegionUnion = MouseButtons.Left;
 
         /// <summary>
-        /// Any failure is swallowed: a missing file keeps the defaults, and a bad value stops
-        /// parsing, so bindings from earlier lines stay applied and later lines are never read.
+        /// Any failure is swallowed: a missing file keeps the defaults, and a line with a bad value
+        /// keeps that binding's default while the other lines are still read.
         /// </summary>
         public static void Load()
         {
@@ -57,19 +57,23 @@ namespace WindowCapture.Models
                     string action = parts[0].Trim();
                     string value = parts[1].Trim();
                     
-                    switch (action)
+                    try
                     {
-                        case "CaptureKey": CaptureKey = (Keys)Enum.Parse(typeof(Keys), value); break;
-                        case "CopyAndClose": CopyAndClose = (Keys)Enum.Parse(typeof(Keys), value); break;
-                        case "Undo": Undo = (Keys)Enum.Parse(typeof(Keys), value); break;
-                        case "Cancel": Cancel = (Keys)Enum.Parse(typeof(Keys), value); break;
-                        case "ToggleAltMode": ToggleAltMode = (Keys)Enum.Parse(typeof(Keys), value); break;
-                        case "DrawRect": DrawRect = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
-                        case "DrawArrow": DrawArrow = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
-                        case "PlaceMarker": PlaceMarker = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
-                        case "WindowSelect": WindowSelect = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
-                        case "RegionUnion": RegionUnion = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
+                        switch (action)
+                        {
+                            case "CaptureKey": CaptureKey = (Keys)Enum.Parse(typeof(Keys), value); break;
+                            case "CopyAndClose": CopyAndClose = (Keys)Enum.Parse(typeof(Keys), value); break;
+                            case "Undo": Undo = (Keys)Enum.Parse(typeof(Keys), value); break;
+                            case "Cancel": Cancel = (Keys)Enum.Parse(typeof(Keys), value); break;
+                            case "ToggleAltMode": ToggleAltMode = (Keys)Enum.Parse(typeof(Keys), value); break;
+                            case "DrawRect": DrawRect = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
+                            case "DrawArrow": DrawArrow = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
+                            case "PlaceMarker": PlaceMarker = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
+                            case "WindowSelect": WindowSelect = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
+                            case "RegionUnion": RegionUnion = (MouseButtons)Enum.Parse(typeof(MouseButtons), value); break;
+                        }
                     }
+                    catch { }
                 }
             }
             catch { }

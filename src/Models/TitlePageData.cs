@@ -97,8 +97,8 @@ namespace WindowCapture.Models
         public static TitlePageData Load()
         {
             // Any failure here, whether unreadable file, malformed JSON or wrong types, falls
-            // through to a fresh default instance. A corrupt file is then overwritten by the next
-            // Save, and the cause reaches only the debug output.
+            // through to a fresh default instance. A corrupt file is first copied aside to .bak,
+            // so the next Save does not lose it, and the cause reaches only the debug output.
             try
             {
                 if (File.Exists(dataPath))
@@ -133,6 +133,7 @@ namespace WindowCapture.Models
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"Ошибка загрузки TitlePageData: {ex.Message}");
+                try { File.Copy(dataPath, dataPath + ".bak", true); } catch { }
             }
 
             // Also reached when the file is absent or the JSON is a literal null, so callers
@@ -143,7 +144,7 @@ namespace WindowCapture.Models
         /// <summary>
         /// Сохранить данные в JSON файл
         /// </summary>
-        public void Save()
+        public bool Save()
         {
             try
             {
@@ -162,10 +163,12 @@ namespace WindowCapture.Models
                     string json = Encoding.UTF8.GetString(ms.ToArray());
                     File.WriteAllText(dataPath, json, Encoding.UTF8);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"Ошибка сохранения TitlePageData: {ex.Message}");
+                return false;
             }
         }
 
@@ -296,9 +299,7 @@ namespace WindowCapture.Models
                     }
                     
                     // Сохраняем обновлённые данные
-                    this.Save();
-                    
-                    return true;
+                    return this.Save();
                 }
             }
             catch (Exception ex)
@@ -349,8 +350,7 @@ namespace WindowCapture.Models
                 list.Add(value);
                 // Saved immediately, so every successful add writes the whole file. Nothing is
                 // written when the value was already present.
-                Save();
-                return true;
+                return Save();
             }
 
             return false;

@@ -16,12 +16,12 @@ namespace WindowCapture.Native
         /// </summary>
         void GetFactory([Out] out ID2D1Factory factory);
         void SetOpacity([In] Single opacity);
+        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
         /// <summary>
         /// Returns the float directly because there is no HRESULT to translate.
         /// </summary>
         [PreserveSig]
         Single GetOpacity();
-        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
         void GetTransform([Out] out D2D1_MATRIX_3X2_F transform);
     }
 }

@@ -60,8 +60,10 @@ namespace WindowCapture.Native
         void SetTransform(ref D2D1_MATRIX_3X2_F transform);
         void GetTransform([Out] out D2D1_MATRIX_3X2_F transform);
         void SetAntialiasMode([In] D2D1_ANTIALIAS_MODE antialiasMode);
+        [PreserveSig]
         D2D1_ANTIALIAS_MODE GetAntialiasMode();
         void SetTextAntialiasMode([In] D2D1_TEXT_ANTIALIAS_MODE textAntialiasMode);
+        [PreserveSig]
         D2D1_TEXT_ANTIALIAS_MODE GetTextAntialiasMode();
         void SetTextRenderingParams([In] IntPtr textRenderingParams);
         void GetTextRenderingParams([Out] out IntPtr textRenderingParams);
@@ -88,6 +90,7 @@ namespace WindowCapture.Native
         void GetDpi([Out] out Single dpiX, [Out] out Single dpiY);
         D2D1_SIZE_F GetSize();
         D2D1_SIZE_U GetPixelSize();
+        [PreserveSig]
         UInt32 GetMaximumBitmapSize();
         [PreserveSig]
         Int32 IsSupported(ref D2D1_RENDER_TARGET_PROPERTIES renderTargetProperties);

@@ -17,9 +17,9 @@ namespace WindowCapture.Native
         /// </summary>
         void GetFactory([Out] out ID2D1Factory factory);
         void SetOpacity([In] Single opacity);
+        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
         [PreserveSig]
         Single GetOpacity();
-        void SetTransform(ref D2D1_MATRIX_3X2_F transform);
         void GetTransform([Out] out D2D1_MATRIX_3X2_F transform);
         /// <summary>
         /// Changing the color keeps the brush, so one brush can be reused for several colors.

@@ -126,6 +126,14 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void AnOvalBubbleIsWholeBesideItsTail()
+        {
+            var bubble = new CommentBubble(Point.Empty) { Shape = BubbleShape.Oval, Padding = 100, TailPoint = new Point(500, 110) };
+            using (var g = canvas.CreateGraphics())
+                Assert.True(bubble.Contains(new Point(277, 110), g));
+        }
+
+        [Fact]
         public void CtrlSpaceWithoutTrayOrSubscriptionShowsAMessage()
         {
             string key = LicenseInfo.Instance.Key;

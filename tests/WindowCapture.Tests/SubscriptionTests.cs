@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -241,6 +242,12 @@ namespace WindowCapture.Tests
 
             Assert.True(GeminiIntegration.IsConfigured);
             Assert.Equal("dev-gemini-key", TitlePageData.Load().Gemini.GetCurrentApiKey(null));
+
+            // A file that no longer reads is kept aside before the next save replaces it.
+            string file = Path.Combine(TestEnvironment.AppData, "WindowCapture", "titlepage_data.json");
+            File.WriteAllText(file, "{ broken");
+            TitlePageData.Load().Save();
+            Assert.Equal("{ broken", File.ReadAllText(file + ".bak"));
         }
     }
 }

@@ -27,6 +27,11 @@ namespace WindowCapture.Tests
             }, doc.Texts);
             Assert.Equal(2, report.FiguresRenumbered);
             Assert.Equal(1, report.ReferencesFixed);
+
+            // A second caption with a number already in its right place does not take its references.
+            doc = new FakeWordDocument("Рисунок 1 — Главное окно", "Рисунок 1 — Меню", "См. рис. 1.");
+            DocumentFormatter.Format(doc, new DocumentFormatter.Options(), null);
+            Assert.Equal(new[] { "Рисунок 1 — Главное окно", "Рисунок 2 — Меню", "См. рис. 1." }, doc.Texts);
         }
 
         [Fact]
