@@ -287,8 +287,9 @@ namespace WindowCapture.App
             Application.Idle -= OnIdle;
             active = false;
             expandLevel = 0;
-            // Not disposed here; OnIdle and the wheel handler dispose the previous path when they
-            // replace it.
+            // OnIdle and the wheel handler dispose the previous path when they replace it; the
+            // last one goes here, as the click handler keeps its own clone.
+            if (currentPath != null) currentPath.Dispose();
             currentPath = null;
             overlay.Reset();
             ReleaseMonitorBitmap();

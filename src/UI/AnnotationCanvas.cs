@@ -1748,8 +1748,8 @@ namespace WindowCapture.UI
             using (var font = new System.Drawing.Font(Settings.MarkerFont, size / 2.5f, FontStyle.Bold))
             using (SolidBrush textBrush = new SolidBrush(Settings.MarkerTextColor))
             {
-                var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(marker.Number.ToString(), font, textBrush, r, sf);
+                using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                    g.DrawString(marker.Number.ToString(), font, textBrush, r, sf);
             }
         }
 
@@ -1867,10 +1867,12 @@ namespace WindowCapture.UI
 
         protected override void Dispose(bool disposing)
         {
-            // Releases the owned bitmaps and effect layers. The cached thumbnail is not disposed
-            // here.
+            // Releases the owned bitmaps, the cached thumbnail, the middle-button timer and the
+            // effect layers.
             if (disposing)
             {
+                DisposeThumbnail();
+                mmbTimer.Dispose();
                 originalBitmap?.Dispose();
                 gdiBackBuffer?.Dispose();
                 inputTextBox?.Dispose();

@@ -22,6 +22,8 @@ namespace WindowCapture.UI
         
         // Защита от стекирования
         private bool updatingControls = false;
+        // Set while the hex box's own text is applied, so it is not rewritten under the caret.
+        private bool typingHex = false;
         private bool closing = false;
         
         private float currentHue = 0f;
@@ -158,9 +160,10 @@ namespace WindowCapture.UI
             AddLabel("A:", 300, y);
             nudA = AddNumericInput(330, y, 0, 255, SelectedColor.A);
             // Alpha is kept apart from hue, saturation and brightness, so a change here needs no
-            // conversion and no redraw of the bitmap. Only the preview is refreshed.
+            // redraw of the bitmap; the other fields and the hex code are synced as the alpha
+            // slider does.
             nudA.ValueChanged += (s, e) => { 
-                if (!updatingControls) { currentAlpha = nudA.Value; UpdatePreview(); }
+                if (!updatingControls) { currentAlpha = nudA.Value; UpdateAllFromHSB(); }
             };
 
             AddLabel("Код цвета:", 15, 252);
@@ -256,6 +259,7 @@ namespace WindowCapture.UI
         /// </summary>
         private void GenerateColorSquareBitmap()
         {
+            if (colorSquareBmp != null) colorSquareBmp.Dispose();
             colorSquareBmp = new Bitmap(colorSquare.Width, colorSquare.Height);
             using (Graphics g = Graphics.FromImage(colorSquareBmp))
             {
@@ -414,7 +418,9 @@ namespace WindowCapture.UI
                     currentAlpha = c.A;
                     ColorToHSB(c, out currentHue, out currentSat, out currentBri);
                     GenerateColorSquareBitmap();
+                    typingHex = true;
                     UpdateAllFromHSB();
+                    typingHex = false;
                 }
                 catch { }
             }
@@ -432,8 +438,8 @@ namespace WindowCapture.UI
             nudB.Value = c.B;
             nudA.Value = currentAlpha;
             // Writing the text here puts it back in the form that ColorToHex produces, which has 6
-            // digits when the colour is opaque.
-            txtHex.Text = ColorToHex(SelectedColor);
+            // digits when the colour is opaque. Text being typed in the box is left as it is.
+            if (!typingHex) txtHex.Text = ColorToHex(SelectedColor);
             updatingControls = false;
             // Called after the guard is cleared. It only sets SelectedColor and repaints, so it
             // cannot cause another round of updates.
@@ -441,8 +447,7 @@ namespace WindowCapture.UI
         }
 
         /// <summary>
-        /// SelectedColor is rebuilt here because the A field's handler calls only this method and
-        /// skips UpdateAllFromHSB.
+        /// SelectedColor is rebuilt here from the current hue, saturation, brightness and alpha.
         /// </summary>
         private void UpdatePreview()
         {

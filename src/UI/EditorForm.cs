@@ -1012,7 +1012,12 @@ public class EditorForm : Form
             // The cached bitmap is cloned under the lock. UpdateImageContent takes ownership of
             // the copy and later disposes it, while the cache entry stays valid.
             lock (imageCache) { if (imageCache.ContainsKey(currentFileIndex)) loaded = (Bitmap)imageCache[currentFileIndex].Clone(); }
-            if (loaded == null) loaded = LoadImageFromFile(currentFilePath);
+            if (loaded == null)
+            {
+                // A file the decoder cannot read is reported, and the current picture stays.
+                try { loaded = LoadImageFromFile(currentFilePath); }
+                catch { TrayApp.ShowNotification("Ошибка", "Не удалось открыть " + Path.GetFileName(currentFilePath), ToolTipIcon.Error, 3000); return; }
+            }
             UpdateImageContent(loaded);
             PreloadNeighborImages();
         }
@@ -1023,7 +1028,7 @@ public class EditorForm : Form
             // This debounce restarts the 400 ms timer on every browse step. The name only appears
             // once browsing pauses.
             delayedNameTimer = new System.Windows.Forms.Timer { Interval = 400 };
-            delayedNameTimer.Tick += (s, e) => { delayedNameTimer.Stop(); ShowFileName(); };
+            delayedNameTimer.Tick += (s, e) => { delayedNameTimer.Stop(); CreateBlurredBitmap(); ShowFileName(); };
         }
         delayedNameTimer.Stop();
         delayedNameTimer.Start();
@@ -1044,7 +1049,8 @@ public class EditorForm : Form
             clipPath.AddRectangle(bounds);
 
             // When the user browses faster than once per 200 ms, the dimmed background is not
-            // rebuilt, which keeps rapid stepping responsive.
+            // rebuilt, which keeps rapid stepping responsive; BrowseFile's name timer rebuilds it
+            // once browsing pauses.
             if ((DateTime.Now - lastBrowseTime).TotalMilliseconds > 200)
                 CreateBlurredBitmap();
 
@@ -1084,7 +1090,8 @@ public class EditorForm : Form
                     if (VideoExtensions.Contains(ext) || AudioExtensions.Contains(ext)) continue;
                     // Files that fail to load are skipped without stopping the rest of the
                     // preload.
-                    try { Bitmap bmp = LoadImageFromFile(folderFiles[idx]); lock (imageCache) { imageCache[idx] = bmp; } }
+                    // Another preload may have filled the entry meanwhile; then this copy goes.
+                    try { Bitmap bmp = LoadImageFromFile(folderFiles[idx]); lock (imageCache) { if (imageCache.ContainsKey(idx)) bmp.Dispose(); else imageCache[idx] = bmp; } }
                     catch { }
                 }
             }
@@ -1144,6 +1151,7 @@ public class EditorForm : Form
 
     private void CreateBlurredBitmap()
     {
+        if (blurredBitmap != null) blurredBitmap.Dispose();
         blurredBitmap = new Bitmap(bounds.Width, bounds.Height, PixelFormat.Format32bppArgb);
         using (Graphics g = Graphics.FromImage(blurredBitmap))
         {
@@ -2016,7 +2024,10 @@ public class EditorForm : Form
             ofd.Title = "Open Media File";
             if (ofd.ShowDialog() == DialogResult.OK)
             {
-                EditorForm editor = new EditorForm(ofd.FileName);
+                EditorForm editor;
+                // A file the decoder cannot read, such as a video, is reported instead of opened.
+                try { editor = new EditorForm(ofd.FileName); }
+                catch { TrayApp.ShowNotification("Ошибка", "Не удалось открыть " + Path.GetFileName(ofd.FileName), ToolTipIcon.Error, 3000); return; }
                 editor.Show();
             }
         }

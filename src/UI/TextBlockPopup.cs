@@ -91,8 +91,8 @@ namespace WindowCapture.UI
             AddLabel("Размер:", x, y);
             nudFontSize = new DarkFontSizeNumeric();
             nudFontSize.Location = new Point(ctrlX, y);
-            // The cast truncates fractional sizes: 12.5 becomes 12, and the next edit saves the
-            // truncated size.
+            // The cast truncates fractional sizes for display: 12.5 shows as 12, and ApplyChanges
+            // keeps 12.5 while the field still shows 12.
             nudFontSize.Value = (int)textBlock.TextFont.Size;
             nudFontSize.ValueChanged += (s, e) => ApplyChanges();
             Controls.Add(nudFontSize);
@@ -192,7 +192,7 @@ namespace WindowCapture.UI
             // The font name and size are read from the controls each time, so one call applies
             // every field whatever control changed.
             string fontName = cmbFont.SelectedItem;
-            float fontSize = nudFontSize.Value;
+            float fontSize = nudFontSize.Value == (int)textBlock.TextFont.Size ? textBlock.TextFont.Size : nudFontSize.Value;
 
             // Измеряем текст со СТАРЫМ шрифтом (старый размер+имя)
             SizeF oldSize;

@@ -382,6 +382,9 @@ namespace WindowCapture.UI
                 return;
             }
 
+            // A second Enter pumped while an insert runs finds the button disabled.
+            if (!btnInsert.Enabled) return;
+
             var selectedDoc = cmbDocuments.SelectedItem as WordDocumentInfo;
             // A non-WordDocumentInfo item is ignored silently, without a status message.
             if (selectedDoc == null) return;

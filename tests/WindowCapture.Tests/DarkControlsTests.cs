@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Linq;
+using System.Windows.Forms;
 using WindowCapture.UI;
 using Xunit;
 
@@ -15,6 +16,12 @@ namespace WindowCapture.Tests
                 // The fields are added as R, G, B, A.
                 picker.Controls.OfType<DarkNumeric>().ElementAt(1).Value = 255;
                 Assert.Equal(Color.FromArgb(255, 255, 255, 0), picker.SelectedColor);
+
+                // An ARGB code typed one key at a time is read whole, not cut at six digits.
+                TextBox hex = picker.Controls.OfType<TextBox>().Single();
+                hex.Text = "";
+                foreach (char c in "80FF0000") hex.SelectedText = c.ToString();
+                Assert.Equal(Color.FromArgb(128, 255, 0, 0), picker.SelectedColor);
             }
         }
 

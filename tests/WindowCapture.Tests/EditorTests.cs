@@ -126,6 +126,20 @@ namespace WindowCapture.Tests
         }
 
         [Fact]
+        public void BrowsingOntoAnUnreadableFileKeepsThePicture()
+        {
+            string dir = Path.Combine(TestEnvironment.AppData, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.Copy(path, Path.Combine(dir, "a.png"));
+            File.WriteAllText(Path.Combine(dir, "b.png"), "not an image");
+            using (var viewer = new EditorForm(Path.Combine(dir, "a.png")))
+            {
+                viewer.BrowseFile(1);
+                Assert.Equal(new Size(400, 300), viewer.CapturedImage.Size);
+            }
+        }
+
+        [Fact]
         public void AnOvalBubbleIsWholeBesideItsTail()
         {
             var bubble = new CommentBubble(Point.Empty) { Shape = BubbleShape.Oval, Padding = 100, TailPoint = new Point(500, 110) };
