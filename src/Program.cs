@@ -21,7 +21,7 @@ namespace WindowCapture
         private static void Main(string[] args)
         {
             // Enable TLS 1.1, 1.2 and 1.3 for outgoing connections.
-            try { System.Net.ServicePointManager.SecurityProtocol = (System.Net.SecurityProtocolType)(System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12 | (System.Net.SecurityProtocolType)12288); }
+            try { System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12 | System.Net.SecurityProtocolType.Tls13; }
             catch
             {
                 // TLS 1.3 not supported on this platform — fall back to TLS 1.2 only.

@@ -294,7 +294,6 @@ namespace WindowCapture.Effects
                     // Reuse existing bitmap if dimensions match
                     if (canReuse)
                     {
-                        D2D1_SIZE_U size = new D2D1_SIZE_U((uint)source.Width, (uint)source.Height);
                         // A null destination rectangle copies the whole bitmap, which is why the
                         // size must match exactly. The return here still goes through the finally
                         // block that unlocks the bits.

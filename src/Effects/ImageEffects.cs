@@ -549,7 +549,7 @@ namespace WindowCapture.Effects
             int maxY = Math.Min(bmp.Height, clearArea.Bottom + featherWidth);
             
             // Alpha is read from an untouched copy, so every pixel scales its own starting value.
-            byte[] tmpBuf = (byte[])buf.Clone();
+            byte[] originalBuf = (byte[])buf.Clone();
 
             for (int y = minY; y < maxY; y++)
             {
@@ -583,7 +583,7 @@ namespace WindowCapture.Effects
                         int idx = y * stride + x * 4;
                         // Next to the clear area the alpha drops to 30%, and it rises back to
                         // almost 100% at featherWidth. Pixels beyond that keep their alpha.
-                        byte newAlpha = (byte)(tmpBuf[idx + 3] * (0.3f + 0.7f * mult));
+                        byte newAlpha = (byte)(originalBuf[idx + 3] * (0.3f + 0.7f * mult));
                         buf[idx + 3] = newAlpha;
                     }
                 }

@@ -197,12 +197,12 @@ namespace WindowCapture.Helpers
             if (width <= 384 && height <= 384) return 1;
             // The tile length is two thirds of the short edge. For example, 1920x1080 gives 720,
             // then 3 columns and 2 rows, so 6 tiles and 1548 tokens.
-            int shortEdge = (int)Math.Floor(Math.Min(width, height) / 1.5);
+            int tileLength = (int)Math.Floor(Math.Min(width, height) / 1.5);
             // Defensive; unreachable in practice, because a short edge of 2 or more always gives a
             // tile length of at least 1 here.
-            if (shortEdge <= 0) return 1;
-            int cols = (int)Math.Ceiling((double)width / shortEdge);
-            int rows = (int)Math.Ceiling((double)height / shortEdge);
+            if (tileLength <= 0) return 1;
+            int cols = (int)Math.Ceiling((double)width / tileLength);
+            int rows = (int)Math.Ceiling((double)height / tileLength);
             return Math.Max(1, cols * rows);
         }
 
