@@ -352,7 +352,7 @@ namespace WindowCapture.UI
                 // Hit size for arrow handles is 14 screen pixels expressed in image pixels, so
                 // handles stay equally easy to grab at any zoom. At scale 2 this is 7 image
                 // pixels. The int cast truncates, so above scale 14 it becomes 0.
-                int hitSk  = (int)(14f             / drawScale);
+                int hitSize = (int)(14f / drawScale);
 
                 // Hit testing runs in a fixed priority: crop handles, arrow handles, markers,
                 // highlights, text blocks, bubbles, then starting a new highlight. The first match
@@ -360,19 +360,19 @@ namespace WindowCapture.UI
                 // where they overlap.
                 foreach (var arr in Arrows)
                 {
-                    if (arr.GetStartRect(hitSk).Contains(imgPt))
+                    if (arr.GetStartRect(hitSize).Contains(imgPt))
                     {
                         draggingArrow = arr; draggingControlPoint = 3; tracking = true; return;
                     }
-                    if (arr.GetEndRect(hitSk).Contains(imgPt))
+                    if (arr.GetEndRect(hitSize).Contains(imgPt))
                     {
                         draggingArrow = arr; draggingControlPoint = 4; tracking = true; return;
                     }
-                    if (arr.GetControl1Rect(hitSk).Contains(imgPt))
+                    if (arr.GetControl1Rect(hitSize).Contains(imgPt))
                     {
                         draggingArrow = arr; draggingControlPoint = 1; tracking = true; return;
                     }
-                    if (arr.GetControl2Rect(hitSk).Contains(imgPt))
+                    if (arr.GetControl2Rect(hitSize).Contains(imgPt))
                     {
                         draggingArrow = arr; draggingControlPoint = 2; tracking = true; return;
                     }
@@ -681,10 +681,10 @@ namespace WindowCapture.UI
             int cropHit = GetCropHandle(loc);
             if (cropHit > 0) { Cursor = GetCursorForHandle(cropHit); return; }
 
-            int hitSk2  = 14;
+            int hitSize = 14;
             foreach (var arr in Arrows)
             {
-                if (arr.GetStartRect(hitSk2).Contains(loc) || arr.GetEndRect(hitSk2).Contains(loc) || arr.GetControl1Rect(hitSk2).Contains(loc) || arr.GetControl2Rect(hitSk2).Contains(loc))
+                if (arr.GetStartRect(hitSize).Contains(loc) || arr.GetEndRect(hitSize).Contains(loc) || arr.GetControl1Rect(hitSize).Contains(loc) || arr.GetControl2Rect(hitSize).Contains(loc))
                 { Cursor = Cursors.SizeAll; return; }
             }
 
@@ -1157,14 +1157,14 @@ namespace WindowCapture.UI
                 {
                     foreach (var hl in Highlights)
                     {
-                        using (Pen borderBrush = new Pen(Color.FromArgb(60, 0, 0, 0), Settings.HighlightBorderWidth + 2f))
+                        using (Pen borderPen = new Pen(Color.FromArgb(60, 0, 0, 0), Settings.HighlightBorderWidth + 2f))
                         {
-                            g.DrawRectangle(borderBrush,
+                            g.DrawRectangle(borderPen,
                                 new Rectangle(hl.Rect.X + 2, hl.Rect.Y + 2, hl.Rect.Width, hl.Rect.Height));
                         }
-                        using (Pen borderBrush = new Pen(Settings.HighlightBorderColor, Settings.HighlightBorderWidth))
+                        using (Pen borderPen = new Pen(Settings.HighlightBorderColor, Settings.HighlightBorderWidth))
                         {
-                            g.DrawRectangle(borderBrush, hl.Rect);
+                            g.DrawRectangle(borderPen, hl.Rect);
                         }
                     }
                 }
@@ -1194,7 +1194,7 @@ namespace WindowCapture.UI
             float arrowHeadLength = 20f;
             float arrowWidth = 10f;
             PointF tangent = arr.GetBezierTangent(1f);
-            PointF tip = new PointF((float)arr.End.X, (float)arr.End.Y);
+            PointF tip = new PointF(arr.End.X, arr.End.Y);
             PointF baseCenter = new PointF(tip.X - tangent.X * arrowHeadLength, tip.Y - tangent.Y * arrowHeadLength);
             PointF baseLeft = new PointF(baseCenter.X + (-tangent.Y * arrowWidth), baseCenter.Y + (tangent.X * arrowWidth));
             PointF baseRight = new PointF(baseCenter.X - (-tangent.Y * arrowWidth), baseCenter.Y - (tangent.X * arrowWidth));
@@ -1206,7 +1206,7 @@ namespace WindowCapture.UI
                 shadowPen.StartCap = LineCap.Round;
                 shadowPen.EndCap = LineCap.Round;
                 g.DrawBezier(shadowPen,
-                    new PointF((float)(arr.Start.X + Settings.ShadowOffset), (float)(arr.Start.Y + Settings.ShadowOffset)),
+                    new PointF(arr.Start.X + Settings.ShadowOffset, arr.Start.Y + Settings.ShadowOffset),
                     new PointF(arr.Control1.X + Settings.ShadowOffset, arr.Control1.Y + Settings.ShadowOffset),
                     new PointF(arr.Control2.X + Settings.ShadowOffset, arr.Control2.Y + Settings.ShadowOffset),
                     new PointF(baseCenter.X + Settings.ShadowOffset, baseCenter.Y + Settings.ShadowOffset));
@@ -1295,8 +1295,7 @@ namespace WindowCapture.UI
         private void ShowTextInput(Point imgLocation, System.Drawing.Font font, Action<string> callback)
         {
             textInputCallback = callback;
-            Point ctrlLoc = ToScreenCoords(imgLocation);
-            inputTextBox.Location = ctrlLoc;
+            inputTextBox.Location = ToScreenCoords(imgLocation);
             inputTextBox.Font = font;
             inputTextBox.Text = "";
             inputTextBox.Size = new Size(200, 60);
@@ -1643,14 +1642,14 @@ namespace WindowCapture.UI
             {
                 foreach (var hl in Highlights)
                 {
-                    using (Pen borderBrush = new Pen(Color.FromArgb(60, 0, 0, 0), Settings.HighlightBorderWidth + 2f))
+                    using (Pen borderPen = new Pen(Color.FromArgb(60, 0, 0, 0), Settings.HighlightBorderWidth + 2f))
                     {
-                        g.DrawRectangle(borderBrush,
+                        g.DrawRectangle(borderPen,
                             new Rectangle(hl.Rect.X + 2, hl.Rect.Y + 2, hl.Rect.Width, hl.Rect.Height));
                     }
-                    using (Pen borderBrush = new Pen(Settings.HighlightBorderColor, Settings.HighlightBorderWidth))
+                    using (Pen borderPen = new Pen(Settings.HighlightBorderColor, Settings.HighlightBorderWidth))
                     {
-                        g.DrawRectangle(borderBrush, hl.Rect);
+                        g.DrawRectangle(borderPen, hl.Rect);
                     }
 
                     DrawHighlightResizeHandles(g, hl.Rect);
@@ -1683,7 +1682,7 @@ namespace WindowCapture.UI
             float arrowHeadLength = 20f;
             float arrowWidth = 10f;
             PointF tangent = arr.GetBezierTangent(1f);
-            PointF tip = new PointF((float)arr.End.X, (float)arr.End.Y);
+            PointF tip = new PointF(arr.End.X, arr.End.Y);
             PointF baseCenter = new PointF(tip.X - tangent.X * arrowHeadLength, tip.Y - tangent.Y * arrowHeadLength);
             PointF baseLeft = new PointF(baseCenter.X + (-tangent.Y * arrowWidth), baseCenter.Y + (tangent.X * arrowWidth));
             PointF baseRight = new PointF(baseCenter.X - (-tangent.Y * arrowWidth), baseCenter.Y - (tangent.X * arrowWidth));
@@ -1693,7 +1692,7 @@ namespace WindowCapture.UI
                 shadowPen.StartCap = LineCap.Round;
                 shadowPen.EndCap = LineCap.Round;
                 g.DrawBezier(shadowPen,
-                    new PointF((float)(arr.Start.X + Settings.ShadowOffset), (float)(arr.Start.Y + Settings.ShadowOffset)),
+                    new PointF(arr.Start.X + Settings.ShadowOffset, arr.Start.Y + Settings.ShadowOffset),
                     new PointF(arr.Control1.X + Settings.ShadowOffset, arr.Control1.Y + Settings.ShadowOffset),
                     new PointF(arr.Control2.X + Settings.ShadowOffset, arr.Control2.Y + Settings.ShadowOffset),
                     new PointF(baseCenter.X + Settings.ShadowOffset, baseCenter.Y + Settings.ShadowOffset));
@@ -1776,12 +1775,12 @@ namespace WindowCapture.UI
         /// </summary>
         private void DrawBubble(Graphics g, CommentBubble bubble)
         {
-            var bubbleRect = bubble.GetBubblePath(g);
-            if (bubbleRect == null) return;
+            var bubblePath = bubble.GetBubblePath(g);
+            if (bubblePath == null) return;
 
             var shadowMatrix = new System.Drawing.Drawing2D.Matrix();
             shadowMatrix.Translate(3, 3);
-            var shadowPath = (System.Drawing.Drawing2D.GraphicsPath)bubbleRect.Clone();
+            var shadowPath = (System.Drawing.Drawing2D.GraphicsPath)bubblePath.Clone();
             shadowPath.Transform(shadowMatrix);
             using (SolidBrush shadow = new SolidBrush(Color.FromArgb(60, 0, 0, 0)))
             {
@@ -1791,11 +1790,11 @@ namespace WindowCapture.UI
 
             using (SolidBrush fill = new SolidBrush(bubble.FillColor))
             {
-                g.FillPath(fill, bubbleRect);
+                g.FillPath(fill, bubblePath);
             }
             using (Pen border = new Pen(bubble.BorderColor, (float)bubble.BorderWidth))
             {
-                g.DrawPath(border, bubbleRect);
+                g.DrawPath(border, bubblePath);
             }
 
             var textBounds = bubble.GetTextBounds(g);
@@ -1805,7 +1804,7 @@ namespace WindowCapture.UI
                     textBounds.Location.X, textBounds.Location.Y);
             }
 
-            bubbleRect.Dispose();
+            bubblePath.Dispose();
         }
 
         private void DrawCropHandles(Graphics g)
