@@ -5,7 +5,7 @@ using System.Drawing;
 namespace WindowCapture.Integration
 {
     /// <summary>
-    /// Точка входа для ИИ-функции снимка. Инкремент 6.7: два режима под одним фасадом.
+    /// Точка входа для ИИ-функции снимка. Два режима под одним фасадом.
     ///
     ///   Server    — обычная установка: ключа на компьютере нет, работа идёт через наш сервер.
     ///   DirectKey — «режим разработчика»: ключ лежит рядом с программой, как раньше. Включается
@@ -183,8 +183,7 @@ namespace WindowCapture.Integration
                 return new AiResult { Ok = true, Description = r.Item1, Caption = r.Item2, Model = r.Item3 };
             }
 
-            var s = ServerBackend.Describe(image, previousContext, takeover);
-            return Translate(s);
+            return Translate(ServerBackend.Describe(image, previousContext, takeover));
         }
 
         private static AiResult Rephrase(List<string> texts, bool takeover)
@@ -196,8 +195,7 @@ namespace WindowCapture.Integration
                     return new AiResult { Ok = false, Message = (GeminiIntegration.LastError ?? "Модель не ответила") };
                 return new AiResult { Ok = true, Texts = r };
             }
-            var s = ServerBackend.Rephrase(texts, takeover);
-            return Translate(s);
+            return Translate(ServerBackend.Rephrase(texts, takeover));
         }
 
         private static AiResult Translate(ServerBackend.Result r)

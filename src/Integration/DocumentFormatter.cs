@@ -416,10 +416,10 @@ namespace WindowCapture.Integration
             Com.TrySet(fmt, "SpaceAfter", Com.Mm(3));
             Com.TrySet(fmt, "KeepWithNext", -1);
 
-            bool multiLevel = Regex.IsMatch(
+            bool topLevel = Regex.IsMatch(
                 Com.GetString(range, "Text").Trim(), @"^\d+\.?\s");
             // "1 Title" or "1. Title" gets outline level 1, and any other heading gets level 2.
-            Com.TrySet(fmt, "OutlineLevel", multiLevel ? 1 : 2);
+            Com.TrySet(fmt, "OutlineLevel", topLevel ? 1 : 2);
         }
 
         private static void ApplyMargins(object doc, Options o, Report report)
@@ -537,9 +537,8 @@ namespace WindowCapture.Integration
             List<int[]> hits = new List<int[]>();
             foreach (Match m in ReferenceRe.Matches(docText))
             {
-                string num = m.Groups[1].Value;
                 int oldNo;
-                if (!int.TryParse(num, out oldNo)) continue;
+                if (!int.TryParse(m.Groups[1].Value, out oldNo)) continue;
                 if (!map.ContainsKey(oldNo)) continue;
 
                 // Offsets in Content.Text are added to Content.Start to get document positions.
@@ -615,14 +614,14 @@ namespace WindowCapture.Integration
                 Com.TrySet(find, "Text", from);
                 Com.TrySet(rep, "Text", to);
                 Com.TrySet(find, "Forward", true);
-                Com.TrySet(find, "Wrap", 0);   // wdFindStop
+                Com.TrySet(find, "Wrap", FindStop);   // wdFindStop
                 Com.TrySet(find, "MatchCase", false);
                 Com.TrySet(find, "MatchWildcards", false);
 
                 object hit = Com.Call(find, "Execute",
                      Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                      Type.Missing, Type.Missing, Type.Missing, Type.Missing,
-                     Type.Missing, Type.Missing, 2); // wdReplaceAll
+                     Type.Missing, Type.Missing, ReplaceAll); // wdReplaceAll
 
                 bool any = hit != null && Convert.ToBoolean(hit);
                 // This counts replace calls that found something, not the number of spaces

@@ -339,7 +339,7 @@ namespace WindowCapture.Integration
                         Font f = elem.IsBold ? BoldFont : (elem.IsItalic ? ItalicFont : NormalFont);
                         // Rough word-wrap estimate
                         SizeF size = measure.MeasureString(elem.Text, f, 260);
-                        estimatedHeight += (int)size.Height + 8;
+                        estimatedHeight += (int)size.Height + ParagraphSpacing;
                     }
                 }
             }
@@ -396,7 +396,7 @@ namespace WindowCapture.Integration
                             RectangleF rect = new RectangleF(textX, y, 260, tsize.Height);
                             g.DrawString(elem.Text, font, brush, rect);
                         }
-                        y += (int)tsize.Height + 8;
+                        y += (int)tsize.Height + ParagraphSpacing;
                     }
                 }
 

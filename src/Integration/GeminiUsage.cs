@@ -114,14 +114,14 @@ namespace WindowCapture.Integration
             SessionThoughtTokens += thoughtTokens;
             SessionCostUsd += cost;
 
-            string str = string.Format(CultureInfo.InvariantCulture,
+            string report = string.Format(CultureInfo.InvariantCulture,
                 "{0} in / {1} out{2} / ${3:F6} (~{4:F4} руб.)",
                 promptTokens, outputTokens, thoughtTokens > 0 ? " (+" + thoughtTokens + " think)" : "", cost, cost * UsdToRub);
 
             // The CSV line is written only after the session counters are updated, and write
             // failures are ignored.
             AppendCsv(model, operation, promptTokens, outputTokens, thoughtTokens, totalTokens, cost);
-            return str;
+            return report;
         }
 
         /// <summary>

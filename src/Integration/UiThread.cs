@@ -26,7 +26,7 @@ namespace WindowCapture.Integration
                 Form af = Form.ActiveForm;
                 if (af != null && af.IsHandleCreated && !af.IsDisposed && af.InvokeRequired)
                 {
-                    af.BeginInvoke((Delegate)action);
+                    af.BeginInvoke(action);
                     return;
                 }
             }

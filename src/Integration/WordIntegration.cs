@@ -267,16 +267,16 @@ namespace WindowCapture.Integration
                     font.GetType().InvokeMember("Color",
                         BindingFlags.SetProperty, null, font, new object[] { 0 });
 
-                    object para = selection.GetType().InvokeMember("ParagraphFormat",
+                    object paraFormat = selection.GetType().InvokeMember("ParagraphFormat",
                         BindingFlags.GetProperty, null, selection, null);
-                    para.GetType().InvokeMember("LineSpacingRule",
-                        BindingFlags.SetProperty, null, para, new object[] { wdLineSpaceMultiple });
-                    para.GetType().InvokeMember("LineSpacing",
-                        BindingFlags.SetProperty, null, para, new object[] { 18f });
-                    para.GetType().InvokeMember("FirstLineIndent",
-                        BindingFlags.SetProperty, null, para, new object[] { 35.4f });
-                    para.GetType().InvokeMember("Alignment",
-                        BindingFlags.SetProperty, null, para, new object[] { wdAlignParagraphJustify });
+                    paraFormat.GetType().InvokeMember("LineSpacingRule",
+                        BindingFlags.SetProperty, null, paraFormat, new object[] { wdLineSpaceMultiple });
+                    paraFormat.GetType().InvokeMember("LineSpacing",
+                        BindingFlags.SetProperty, null, paraFormat, new object[] { 18f });
+                    paraFormat.GetType().InvokeMember("FirstLineIndent",
+                        BindingFlags.SetProperty, null, paraFormat, new object[] { 35.4f });
+                    paraFormat.GetType().InvokeMember("Alignment",
+                        BindingFlags.SetProperty, null, paraFormat, new object[] { wdAlignParagraphJustify });
 
                     selection.GetType().InvokeMember("TypeText",
                         BindingFlags.InvokeMethod, null, selection, new object[] { description });
@@ -365,7 +365,7 @@ namespace WindowCapture.Integration
                         // that GetNextFigureNumber counts later.
                         selection.GetType().InvokeMember("InsertCaption",
                             BindingFlags.InvokeMethod, null, selection,
-                            new object[] { "Рисунок", " — " + captionText, Type.Missing, 1, false });
+                            new object[] { "Рисунок", " — " + captionText, Type.Missing, wdCaptionPositionBelow, false });
 
                         // Select the whole caption line so the font and centring below apply to
                         // all of it, including the number field.
@@ -385,14 +385,14 @@ namespace WindowCapture.Integration
                         captionFont.GetType().InvokeMember("Italic",
                             BindingFlags.SetProperty, null, captionFont, new object[] { false });
 
-                        object cPara = selection.GetType().InvokeMember("ParagraphFormat",
+                        object captionFormat = selection.GetType().InvokeMember("ParagraphFormat",
                             BindingFlags.GetProperty, null, selection, null);
-                        cPara.GetType().InvokeMember("Alignment",
-                            BindingFlags.SetProperty, null, cPara, new object[] { wdAlignParagraphCenter });
-                        cPara.GetType().InvokeMember("FirstLineIndent",
-                            BindingFlags.SetProperty, null, cPara, new object[] { 0f });
-                        cPara.GetType().InvokeMember("LineSpacingRule",
-                            BindingFlags.SetProperty, null, cPara, new object[] { 0 });
+                        captionFormat.GetType().InvokeMember("Alignment",
+                            BindingFlags.SetProperty, null, captionFormat, new object[] { wdAlignParagraphCenter });
+                        captionFormat.GetType().InvokeMember("FirstLineIndent",
+                            BindingFlags.SetProperty, null, captionFormat, new object[] { 0f });
+                        captionFormat.GetType().InvokeMember("LineSpacingRule",
+                            BindingFlags.SetProperty, null, captionFormat, new object[] { 0 });
 
                         // Move past the caption and start a new paragraph, so the next insert does
                         // not inherit caption formatting.
@@ -894,14 +894,14 @@ namespace WindowCapture.Integration
                 // added.
                 footerRange = footer.GetType().InvokeMember("Range",
                     BindingFlags.GetProperty, null, footer, null);
-                object fontRange = footerRange.GetType().InvokeMember("Font",
+                object font = footerRange.GetType().InvokeMember("Font",
                     BindingFlags.GetProperty, null, footerRange, null);
-                fontRange.GetType().InvokeMember("Name",
-                    BindingFlags.SetProperty, null, fontRange, new object[] { "Times New Roman" });
-                fontRange.GetType().InvokeMember("Size",
-                    BindingFlags.SetProperty, null, fontRange, new object[] { 14f });
-                fontRange.GetType().InvokeMember("Color",
-                    BindingFlags.SetProperty, null, fontRange, new object[] { 0 });
+                font.GetType().InvokeMember("Name",
+                    BindingFlags.SetProperty, null, font, new object[] { "Times New Roman" });
+                font.GetType().InvokeMember("Size",
+                    BindingFlags.SetProperty, null, font, new object[] { 14f });
+                font.GetType().InvokeMember("Color",
+                    BindingFlags.SetProperty, null, font, new object[] { 0 });
 
                 object paraFormat = footerRange.GetType().InvokeMember("ParagraphFormat",
                     BindingFlags.GetProperty, null, footerRange, null);
@@ -1030,10 +1030,10 @@ namespace WindowCapture.Integration
                                 BindingFlags.GetProperty, null, fontObj, null);
                             object fontSizeObj = fontObj.GetType().InvokeMember("Size",
                                 BindingFlags.GetProperty, null, fontObj, null);
-                            object alignObj = para.GetType().InvokeMember("Format",
+                            object formatObj = para.GetType().InvokeMember("Format",
                                 BindingFlags.GetProperty, null, para, null);
-                            object alignmentVal = alignObj.GetType().InvokeMember("Alignment",
-                                BindingFlags.GetProperty, null, alignObj, null);
+                            object alignmentVal = formatObj.GetType().InvokeMember("Alignment",
+                                BindingFlags.GetProperty, null, formatObj, null);
 
                             paraFont = fontNameObj != null ? fontNameObj.ToString() : "";
                             paraFontSize = Convert.ToSingle(fontSizeObj);
@@ -1055,11 +1055,11 @@ namespace WindowCapture.Integration
                             // justified or left alignment (3 or 0), which matches what
                             // InsertImageWithCaption writes.
                             if (paraFont.Contains("Times") && paraFontSize >= 12 && paraFontSize <= 15 &&
-                                (paraAlign == 3 || paraAlign == 0))
+                                (paraAlign == wdAlignParagraphJustify || paraAlign == wdAlignParagraphLeft))
                             {
                                 isDescription = true;
                             }
-                            else if (paraFontSize > 100 && paraAlign != 1 && paraText.Length >= 40)
+                            else if (paraFontSize > 100 && paraAlign != wdAlignParagraphCenter && paraText.Length >= 40)
                             {
                                 isDescription = true;
                                 Log("Para [" + i + "] accepted via fallback (mixed formatting)");
@@ -1198,14 +1198,14 @@ namespace WindowCapture.Integration
                             BindingFlags.InvokeMethod, null, paragraphs, new object[] { item.ParagraphIndex });
                         paraRange = para.GetType().InvokeMember("Range",
                             BindingFlags.GetProperty, null, para, null);
-                        object fontRange = paraRange.GetType().InvokeMember("Font",
+                        object font = paraRange.GetType().InvokeMember("Font",
                             BindingFlags.GetProperty, null, paraRange, null);
-                        fontRange.GetType().InvokeMember("Name",
-                            BindingFlags.SetProperty, null, fontRange, new object[] { "Times New Roman" });
-                        fontRange.GetType().InvokeMember("Size",
-                            BindingFlags.SetProperty, null, fontRange, new object[] { 14f });
-                        fontRange.GetType().InvokeMember("Color",
-                            BindingFlags.SetProperty, null, fontRange, new object[] { 0 });
+                        font.GetType().InvokeMember("Name",
+                            BindingFlags.SetProperty, null, font, new object[] { "Times New Roman" });
+                        font.GetType().InvokeMember("Size",
+                            BindingFlags.SetProperty, null, font, new object[] { 14f });
+                        font.GetType().InvokeMember("Color",
+                            BindingFlags.SetProperty, null, font, new object[] { 0 });
 
                         object fmt = para.GetType().InvokeMember("Format",
                             BindingFlags.GetProperty, null, para, null);
