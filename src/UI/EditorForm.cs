@@ -589,7 +589,7 @@ public class EditorForm : Form
         // waveOutSetVolume takes the left level in the low word and the right level in the high
         // word. For example, volume 0.5 gives 0x7FFF, so both channels are set to 0x7FFF7FFF.
         uint vol = (uint)(videoVolume * 0xFFFF);
-        uint stereoVol = vol | ((uint)vol << 16);
+        uint stereoVol = vol | (vol << 16);
         waveOutSetVolume(IntPtr.Zero, stereoVol);
         VideoJS("vVol", videoVolume.ToString(System.Globalization.CultureInfo.InvariantCulture));
         // Raising the volume while muted also unmutes, so the change can be heard.
@@ -600,7 +600,7 @@ public class EditorForm : Form
         int py = videoOverlay != null ? videoOverlay.Height : scrollContainer != null ? scrollContainer.Height : 600;
         // Only the area around the central volume badge is repainted, on every surface that may be
         // showing it.
-        var indRect = new Rectangle(px / 2 - VideoControlBarH, py / 2 - 100, 100, 200);
+        var indRect = new Rectangle(px / 2 - 50, py / 2 - 100, 100, 200);
         if (videoOverlay != null) videoOverlay.Invalidate(indRect);
         if (scrollContainer != null && scrollContainer.IsHandleCreated) scrollContainer.Invalidate(indRect);
         if (canvas != null && canvas.IsHandleCreated) canvas.Invalidate(indRect);
@@ -702,7 +702,7 @@ public class EditorForm : Form
         float lum = ColorHelper.GetBrightness(tintColor);
         bool bgIsDark = lum < 0.45f;
         Color iconColor = bgIsDark ? Color.FromArgb((int)(a * 210), 210, 218, 235) : Color.FromArgb((int)(a * 210), 25, 25, 35);
-        Color textColor = bgIsDark ? Color.FromArgb((int)(a * 100), 180, 190, 210) : Color.FromArgb((int)(a * 100), VideoControlBarH, VideoControlBarH, 65);
+        Color textColor = bgIsDark ? Color.FromArgb((int)(a * 100), 180, 190, 210) : Color.FromArgb((int)(a * 100), 50, 50, 65);
         Color volBarFill = Color.FromArgb((int)(a * 200), 120, 160, 230);
         Color seekTrack = bgIsDark ? Color.FromArgb((int)(a * 35), 160, 175, 200) : Color.FromArgb((int)(a * 35), 80, 80, 100);
 
@@ -794,8 +794,8 @@ public class EditorForm : Form
         using (var fontT = new Font("Segoe UI", 11f, FontStyle.Regular, GraphicsUnit.Pixel))
         {
             SizeF tsz = g.MeasureString(timeStr, fontT);
-            var timeX = (float)(seekRect.Right + 12);
-            var timeY = (float)(barY + (VideoControlBarH - tsz.Height) / 2);
+            float timeX = seekRect.Right + 12;
+            float timeY = barY + (VideoControlBarH - tsz.Height) / 2;
             float timeGlow = CalcElementGlow(scPt, new PointF(timeX + tsz.Width / 2f, timeY + tsz.Height / 2f), 120f);
             timeGlow = Math.Max(timeGlow, a * 0.4f);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
@@ -893,8 +893,8 @@ public class EditorForm : Form
         int barY = cy - barH / 2;
         g.CompositingQuality = CompositingQuality.HighQuality;
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var bg2 = new SolidBrush(Color.FromArgb((int)(a * 50), 0, 0, 0)))
-            g.FillRectangle(bg2, barX, barY, barW, barH);
+        using (var bg = new SolidBrush(Color.FromArgb((int)(a * 50), 0, 0, 0)))
+            g.FillRectangle(bg, barX, barY, barW, barH);
         float vol = videoMuted ? 0 : videoVolume;
         // When muted, the bar is drawn empty, but the stored volume is kept for unmuting.
         int fillH = (int)(barH * vol);
@@ -929,8 +929,8 @@ public class EditorForm : Form
             SizeF sz = g.MeasureString(displayText, font);
             float w = sz.Width + 20;
             float h = sz.Height + 10;
-            var rectX = (float)(10);
-            var rectY = (float)(8);
+            float rectX = 10;
+            float rectY = 8;
             using (var bg = new SolidBrush(Color.FromArgb((int)(a * 18), 200, 210, 230)))
                 g.FillRectangle(bg, rectX, rectY, w, h);
             using (var outline = new Pen(Color.FromArgb((int)(a * 70), 225, 232, 245), 1))
@@ -1077,7 +1077,7 @@ public class EditorForm : Form
         int curIdx = currentFileIndex;
         System.Threading.ThreadPool.QueueUserWorkItem(_ =>
         {
-            for (int offset = 1; offset <= 5; offset++)
+            for (int offset = 1; offset <= CacheRadius; offset++)
             {
                 foreach (int dir in new[] { -1, 1 })
                 {
@@ -1207,7 +1207,7 @@ public class EditorForm : Form
         canvas.Dock = DockStyle.Fill;
         scrollContainer.Controls.Add(canvas);
 
-        scrollContainer.Resize += (param0, param1) => { CenterImage(); };
+        scrollContainer.Resize += (s, e) => { CenterImage(); };
 
         scrollContainer.MouseDown += (s, me) =>
         {
@@ -1259,7 +1259,7 @@ public class EditorForm : Form
         insertPanel.Dock = DockStyle.Right;
         insertPanel.Visible = false;
         insertPanel.InsertSuccess += InsertPanel_InsertSuccess;
-        insertPanel.CloseRequested += (param0, param1) => { CloseInsertPanel(); };
+        insertPanel.CloseRequested += (s, e) => { CloseInsertPanel(); };
 
         InitGlassButtons();
 
@@ -1286,7 +1286,7 @@ public class EditorForm : Form
         InitializeDirect2D();
         // Rounded corners and background blur work on the window handle, so they are applied once
         // the form has been shown.
-        Shown += (param0, param1) => { ApplyRoundedCorners(); EnableBlurBackground(); CenterImage(); };
+        Shown += (s, e) => { ApplyRoundedCorners(); EnableBlurBackground(); CenterImage(); };
 
         targetZoom = zoomLevel;
         zoomTimer = new System.Windows.Forms.Timer();
@@ -1464,7 +1464,7 @@ public class EditorForm : Form
             if (spaceHoldTimer == null)
             {
                 spaceHoldTimer = new System.Windows.Forms.Timer();
-                spaceHoldTimer.Interval = 250;
+                spaceHoldTimer.Interval = SpaceHoldThreshold;
                 spaceHoldTimer.Tick += SpaceHoldTimer_Tick;
             }
             spaceHoldTimer.Start();
@@ -1565,7 +1565,7 @@ public class EditorForm : Form
                 // A space tap shorter than 250 ms copies and closes. A longer hold lets
                 // SpaceHoldTimer_Tick clear spaceHeld and open the Word export instead, so this
                 // branch is skipped.
-                if (elapsed < 250 && !wordDialogOpen)
+                if (elapsed < SpaceHoldThreshold && !wordDialogOpen)
                 {
                     CopyToClipboard();
                     Close();
@@ -1670,7 +1670,7 @@ public class EditorForm : Form
         if (!canvas.IsHandleCreated)
         {
             // Direct2D needs the canvas HWND, so initialization retries once the handle exists.
-            canvas.HandleCreated += (param0, param1) => { InitializeDirect2D(); };
+            canvas.HandleCreated += (s, e) => { InitializeDirect2D(); };
             return;
         }
 
@@ -2199,18 +2199,18 @@ public class EditorForm : Form
         float headLen = 20;
         float headWidth = 10;
 
-        PointF end = arr.GetBezierTangent(1.0f);
+        PointF tangent = arr.GetBezierTangent(1.0f);
         PointF tip = new PointF(arr.End.X, arr.End.Y);
 
         // This assumes the end tangent is a unit vector. The head is 20 px long and 10 px wide on
         // each side of the shaft, and the curve stops at the head's base so the round cap does not
         // poke through the tip.
         PointF backPoint = new PointF(
-            tip.X - (end.X * headLen),
-            tip.Y - (end.Y * headLen));
+            tip.X - (tangent.X * headLen),
+            tip.Y - (tangent.Y * headLen));
 
-        float perpX = -end.Y * headWidth;
-        float perpY = end.X * headWidth;
+        float perpX = -tangent.Y * headWidth;
+        float perpY = tangent.X * headWidth;
 
         PointF left = new PointF(backPoint.X + perpX, backPoint.Y + perpY);
         PointF right = new PointF(backPoint.X - perpX, backPoint.Y - perpY);
@@ -2354,9 +2354,9 @@ public class EditorForm : Form
             }
         }
 
-        using (SolidBrush tb2 = new SolidBrush(tb.TextColor))
+        using (SolidBrush textBrush = new SolidBrush(tb.TextColor))
         {
-            g.DrawString(tb.Text, tb.TextFont, tb2, tb.Location);
+            g.DrawString(tb.Text, tb.TextFont, textBrush, tb.Location);
         }
     }
 
@@ -2432,9 +2432,9 @@ public class EditorForm : Form
             }
         }
 
-        using (SolidBrush tb2 = new SolidBrush(tb.TextColor))
+        using (SolidBrush textBrush = new SolidBrush(tb.TextColor))
         {
-            g.DrawString(tb.Text, tb.TextFont, tb2, tb.Location);
+            g.DrawString(tb.Text, tb.TextFont, textBrush, tb.Location);
         }
 
         g.Transform = oldMatrix;
@@ -2884,8 +2884,8 @@ public class EditorForm : Form
             SizeF s2 = g.MeasureString(dims, font2);
             float w = Math.Max(s1.Width, s2.Width) + 20;
             float h = s1.Height + s2.Height + 12;
-            var x = (float)(offsetX + 10);
-            var y = (float)(offsetY + 8);
+            float x = offsetX + 10;
+            float y = offsetY + 8;
 
             int bgA = (int)(a * 18);
             using (var bg = new SolidBrush(Color.FromArgb(bgA, 200, 210, 230)))
@@ -2899,7 +2899,7 @@ public class EditorForm : Form
             Color tintColor = Settings.BlurTintColor;
             float lum = ColorHelper.GetBrightness(tintColor);
             Color textColorBase = lum < 0.45f ? Color.FromArgb((int)(a * 220), 220, 228, 242) : Color.FromArgb((int)(a * 220), 30, 30, 40);
-            Color subTextColor = Color.FromArgb((int)(a * 140), (int)textColorBase.R, (int)textColorBase.G, (int)textColorBase.B);
+            Color subTextColor = Color.FromArgb((int)(a * 140), textColorBase.R, textColorBase.G, textColorBase.B);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
             using (var b1 = new SolidBrush(textColorBase))
                 g.DrawString(percent, font1, b1, x + 10, y + 5);
@@ -2945,18 +2945,18 @@ public class EditorForm : Form
         float maxBorderA = glow * (hovered ? 210f : 120f);
         // The edge facing the pointer gets the most light. Each edge keeps at least 15% of the
         // maximum.
-        float weightT = 0.15f + 0.85f * Math.Max(0f, -ddx);
+        float weightL = 0.15f + 0.85f * Math.Max(0f, -ddx);
         float weightR = 0.15f + 0.85f * Math.Max(0f, ddx);
         float weightTop = 0.15f + 0.85f * Math.Max(0f, -ddy);
         float weightBot = 0.15f + 0.85f * Math.Max(0f, ddy);
 
-        int aT = Math.Min(255, (int)(maxBorderA * weightT));
+        int aL = Math.Min(255, (int)(maxBorderA * weightL));
         int aR = Math.Min(255, (int)(maxBorderA * weightR));
         int aTop = Math.Min(255, (int)(maxBorderA * weightTop));
         int aBot = Math.Min(255, (int)(maxBorderA * weightBot));
 
         var cBorder = Color.FromArgb(225, 232, 245);
-        using (var pen = new Pen(Color.FromArgb(aT, cBorder), 1))
+        using (var pen = new Pen(Color.FromArgb(aL, cBorder), 1))
             g.DrawLine(pen, x, y, x, y + h - 1);
         using (var pen = new Pen(Color.FromArgb(aR, cBorder), 1))
             g.DrawLine(pen, x + w - 1, y, x + w - 1, y + h - 1);
